@@ -1,0 +1,47 @@
+namespace Lumina.Core;
+
+/// <summary>Romanized-Hindi/regional word lists: the language names and, per language,
+/// a de-duplicated list of common romanized words.</summary>
+public static class Romanized
+{
+    /// <summary>
+    /// Maps the short codes used as Lexicons keys to display names; every Lexicons key has an entry
+    /// here.
+    /// </summary>
+    public static readonly IReadOnlyDictionary<string, string> LangNames = new Dictionary<string, string>
+    {
+        ["hi"] = "Hindi", ["bn"] = "Bengali", ["kn"] = "Kannada", ["ta"] = "Tamil",
+        ["te"] = "Telugu", ["mr"] = "Marathi", ["ml"] = "Malayalam", ["gu"] = "Gujarati",
+        ["pa"] = "Punjabi", ["ur"] = "Urdu",
+    };
+
+    /// <summary>
+    /// Each tuple holds one language code and a whitespace-separated word string. The codes match
+    /// the keys of LangNames, and ToDictionary below throws at type load if a code appears twice,
+    /// so add each language once.
+    /// </summary>
+    private static readonly (string Lang, string Words)[] Raw =
+    [
+        ("hi", "hai hain nahi nahin kya kyun kyu kaise kaisa kaisi kab kahan kaun kitna kitni kitne main mein mera meri mere tum\ntumhara tumhari aap aapka aapki aapke hum humara humari woh wo yeh ye ka ki ke ko se par pe aur ya lekin magar toh\nbhi abhi kal aaj parso subah shaam raat din baat baatein kaam ghar paisa paise log dost yaar bhai behen didi mama\npapa maa accha acha achha theek thik bahut bohot bahot zyada jyada kam thoda thodi sab sabhi kuch koi kabhi hamesha\nphir fir wapas jaldi dheere chalo chalte chal aao aaja jao jaana aana karna karo karte karta karti kiya kiye karunga\nkarungi hoga hogi honge tha thi raha rahi rahe rahega dekho dekh dekha suno sun bolo bol bola batao bata bataya\nsamajh samjha samjhe pata maloom lagta lagti lagega chahiye chahta chahti milega milta mil mila diya dena lena liya\ndedo bhejo bheja bhej namaste dhanyavad shukriya maaf kripya haan bilkul sach jhooth mushkil aasan mast badhiya\nzabardast bekar kharab sundar pyaar dil zindagi duniya khana paani chai roti sabzi matlab isliye kyunki jaise waise\nagar jab tab tak wala wali wale kisi apna apni apne unka unki uska uski iska iski yahan wahan idhar udhar upar neeche\nandar bahar saath bina liye baad pehle ab sirf bas zaroor shayad pakka sahi galat arre arey oye ji sahab bhaiya beta\nbeti kahaan kidhar kuchh mujhe tumhe tujhe humein unhe usse isse mujhse tumse hamare tumhare unke kaha kahi kahin\nrehna rehta rehti raho milo milte milna sochna soch socha chahte lagta hota hoti hote hua hui hue gaya gayi gaye\naaya aayi aaye aata aati aate jata jati jate khaya piya soya uthna baithna baitho ruko ruk roko khatam shuru poora\npura aadha thodi der der se jaldi se dhyan dhyaan yaad bhool bhoolna mat nahi toh chhodo chhod pakdo maangna maang"),
+        ("bn", "ami tumi apni tui amra tomra tara se eta ota ei oi ki kano keno kemon kothay kokhon ke koto kon na nai ache achi\nachho acho achen hobe hoy holo hoyeche korbo korbe korchi korchhi korcho korechi korlam korte kora kaj bhalo valo\nkharap bhalobasha bhalobashi dada didi boudi kaku mama ma baba bondhu bandhu bari ghor khabar khabo khelam jabo jabe\njachhi jacchi aschi ashchi aschhi asbo esho eso dekho dekhi dekhlam bolo bolbo bolchi boli bolechi shono shuno jani\njano janina bujhlam bujhi bujhechi thik ektu onek aro kom beshi sob shob kichu kichhu kono keu kotha golpo tai\ntahole tobe kintu ar ebong ba jodi karon jonno sathe theke pore age ekhon ekhane okhane shekhane ajke aj kal porshu\nsokal bikel raat rate din dhonnobad nomoshkar namaskar bhai bon bouma chele meye khub darun mishti jol bhat maach\nchai cha tomar amar tomader amader tar tader apnar hoyto hoyna lagbe lagche dorkar pabo pabe pelam dao diyechi nibo\nnao nilam thako thakbo thakchi shuru shesh akhon tahle khobor kotha bolbo jaoa asha bhul thikache accha achha"),
+        ("kn", "nanu neenu nivu naavu avanu aval avaru idu adu yaaru yaake yenu hege elli yavaga yeshtu illa ide alla houdu haudu\nsari sakath chennagide chennagi chanagi olleyadu ollede tumba swalpa jaasti kadime yella yaavudu nanna nimma namma\navana avala avara maadi maadu maadthini maadtini maadide maadbeku hogi hogona hogbeku baa baarri banni bartini\nbandidi baruttene helu heli helidru nodu nodi nodtini kelu keli gottu gotthilla gottilla beku bekagilla beda\nsigutte kodi kodu thagond thago oota tindi neeru kaafi chaha mane ooru shaale kelasa kelsa duddu snehita anna akka\namma appa thamma thangi maga magalu macha dhanyavadagalu namaskara shubhodaya ellaru ellarigu ivattu naale ninne\nbeligge madhyahna sanje raatri eega aamele mundhe hinde mele kelage olage horage jothe jote bagge mathe matthe\naadre adre aadru allade haagagi yaakandre anta antha ene enu eno saaku saakagide ayithu aaytu aagide aagutte\naagalla aagbeku hogutte hogalla barutte baralla guru"),
+        ("ta", "naan nee neenga nenga avan aval avanga adhu idhu enna yen epdi eppadi enga eppo evlo yaar illa illai irukku iruku\nirukken irukkanga aama aamam seri sari nalla nallaa romba konjam neraya ellam ellaarum enakku unakku avanukku namma\nennoda unnoda avanoda panren pannunga pannu pannanum pannitten poren poga vaanga vaa po paaru paarunga sollu\nsollunga solren kelu kelunga theriyum theriyadhu puriyudhu purila venum vendaam vendam kudu kodunga saapadu thanni\nvandhutten vandhaachu aachu pochu mudinjathu appuram apram ippo inniki nethu naalaiku kaalaila saayangalam raathiri\namma appa anna akka thambi thangachi machan macha da di dei nanba nanri vanakkam sema mass thala kaasu velai veedu\noor sollitten paathen kekkala adhaan adhuthaan ennaachu yaaru yaarum edhuvum engayum kandippa nijama summa thappu\nmudiyaadhu mudiyum theva thevai"),
+        ("te", "nenu nuvvu meeru memu manam atanu aame vallu idi adi enti ela ekkada eppudu enta evaru enduku ledu ledhu undi\nunnadi unnaru avunu sare baagundi bagundi chala koncham ekkuva takkuva anni andaru naaku neeku maaku mee naa nee\nmana cheyyi chestanu chesaanu chestunna cheyali cheppu cheppandi cheppanu chuddam chudu chusanu vinu vinnanu telusu\nteliyadu kavali vaddu istanu ivvu teesuko raa randi vachanu vastanu velthunna vellali pandaga annam neellu tinnava\ntinnaanu amma nanna anna akka tammudu chelli babai mitrudu bava dhanyavadalu namaskaram ippudu repu ninna ivvala\nudayam sayantram ratri tarvata mundu kaani kani mari ayite aithe anduke endukante okka oka rendu moodu ayindi\nayyindi avutundi avvadu mava"),
+        ("mr", "mi tu tumhi aamhi to ti te he ha kay ka kuthe kevha kasa kashi kiti kon nahi aahe aahes aahet ahe hoy nako pahije\nkhup thoda jast sagla sarva majha majhi tujha tujhi tumcha aamcha kaam ghar jevan pani chaha mitra bhau tai dada\naai baba kaka mama bara chhan chan mast aata udya kal kaal aaj sakali sandhyakali ratri nantar pahila mag pan\nkinva ani mhanje karan tar jar kar kara karto karte kelay kela jato jate ja ye ya bol sang sanga bolto aikla bagh\nbaghto samajla kalla mala tula tyala tila aapan dhanyavad namaskar"),
+        ("ml", "njan ni nee ningal avan aval ithu athu enthu entha enthina engane evide eppol ethra aar illa undu aanu alla athe\nsheri nannayi valare kurachu orupad ellam enikku ninakku ente ninte nammude cheyyam cheyyum cheythu parayu paranju\nkaanam kandu ariyam ariyilla venam venda tharu vaa varu poyi pokam chetta chechi amma achan mone mole kootukaar\nnanni namaskkaram innu nale innale raavile vaikunneram pinne mumbu pakshe athinal allenkil appo ippo machane adipoli"),
+        ("gu", "kem cho majama tame hu tu aapne ame aa te shu kyare kya kevi ketla kon nathi che chhe hatu hati haa na saru sari\nkhub thodu vadhare badhu badha mane tane tamne maru mari taru tamaru amaru kaam ghar jaman paani chaa mitra bhai ben\nmummy papa aavo jao javu avu karvu karo karyu bolo kaho juo sambhdo khabar joiye aaje kaale savare raate pachi pehla\npan ane athva karan jo to dhanyavad namaste"),
+        ("pa", "tusi tu main assi oh eh ki kiven kithe kadon kinna kaun nahi nahin haan hai han ne si sade tuhada mera meri tera\nteri saada kamm ghar roti paani chah yaar veer bhaji paaji veere bhen maa pyo bapu changa vadiya bahut thoda zyada\nsab kuch hun kal ajj subah raat baad pehla par te ya kyunki jo tan chalo aao jao karo dasso dekho sunno pata\nchahida dena lena shukriya balle oye"),
+        ("ur", "janab shukriya mehrbani khuda hafiz insha allah inshallah mashallah assalamualaikum walaikum salaam bhai jaan\nzindagi mohabbat ishq dil khushi gham dost dosti wapas intezar khwahish khwab raat subah kal aaj kaise kyun kya\nnahi haan bilkul zaroor sahi galat accha behtareen umda shandar mubarak mubarakbaad eid khair afsos maaf ijazat\nshukar alhamdulillah bismillah ameen ji sahab begum bhaijaan"),
+    ];
+
+    /// <summary>
+    /// Splitting with a null separator breaks on any whitespace, including the embedded "\n" line
+    /// breaks, and RemoveEmptyEntries drops the gaps they leave. Distinct then removes repeats
+    /// inside one language list, keeping first-seen order; words shared across languages stay in
+    /// each list. The hi list repeats "lagta", "thodi", "jaldi" and "nahi", so its final count is
+    /// smaller than its token count. Multi-word entries such as "der se" are split into separate
+    /// words, so "se" and "der" end up as ordinary single entries.
+    /// </summary>
+    public static readonly IReadOnlyDictionary<string, List<string>> Lexicons =
+        Raw.ToDictionary(r => r.Lang, r => r.Words.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Distinct().ToList());
+}
