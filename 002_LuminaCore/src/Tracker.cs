@@ -373,7 +373,7 @@ public sealed class Tracker
         var f = lastFix!;
         lastFix = null;
         // A kept rule earned a keeper.
-        if (f.Kind == "rule") store.TouchRule(f.Original.ToLowerInvariant(), hits: 0, kept: 1);
+        if (f.Kind == "rule") store.TouchRule(f.Original.ToLowerInvariant(), applied: 0, kept: 1);
     }
 
     private Outcome OnBoundary(char ch, Outcome o)
@@ -413,7 +413,7 @@ public sealed class Tracker
             if (ch != '\t' && ch != '\n') o.Edit.Text += boundary;
             lastFix = fix;
             store.Inc("fixes");
-            if (fix.Kind == "rule") store.TouchRule(fix.Original.ToLowerInvariant(), hits: 1);
+            if (fix.Kind == "rule") store.TouchRule(fix.Original.ToLowerInvariant(), applied: 1);
             Emit("fix", ("original", fix.Original), ("corrected", fix.Corrected));
             // Line still holds the typed word; swap it for the correction before the boundary is
             // appended.
