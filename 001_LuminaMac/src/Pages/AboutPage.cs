@@ -52,4 +52,6 @@ internal static class StackPanelExt
     /// a fluent Card.Add chain.
     /// </summary>
     public static StackPanel Tap(this StackPanel panel, Action<StackPanel> action) { action(panel); return panel; }
+    /// <summary>Marks the block as secondary text (the "dim" style) and returns it.</summary>
+    public static TextBlock Dim(this TextBlock block) { block.Classes.Add("dim"); return block; }
 }

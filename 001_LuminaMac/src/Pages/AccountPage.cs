@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using Lumina.Mac.Native;
 using Lumina.Mac.Ui;
+using Page = Lumina.Mac.Ui.Page;
 
 namespace Lumina.Mac.Pages;
 
@@ -60,27 +61,27 @@ public sealed class AccountPage : Page
                     Text        = label,
                     FontWeight  = Avalonia.Media.FontWeight.SemiBold,
                     Foreground  = Look.Brush(plan?.Pro == true ? Look.Pro : Look.Text),
-                }, icon: "", accent: "#7C8CFF"))
+                }, icon: "", color: "#7C8CFF"))
                 .Add(Row("Lumina AI today", "", new TextBlock
                 {
                     Text = plan is null ? "—" : $"{plan.AiLeftToday} of {plan.AiDailyLimit} left",
-                }, icon: "", accent: "#7C8CFF"))
+                }, icon: "", color: "#7C8CFF"))
                 .Add(Row("Manage your account", "Plan, devices and password.",
                     LinkButton("lumina.example", "https://lumina.example/account"),
-                    icon: "", accent: "#7C8CFF")));
+                    icon: "", color: "#7C8CFF")));
         }
 
         // The Pro feature list is shown whether or not the user is signed in.
         host.Children.Add(Section("What Pro includes"));
         host.Children.Add(new Card()
             .Add(Row("Lumina AI", "Fix, improve, shorten, summarize or change the tone of any selected text.",
-                 icon: "ai", accent: "#BF5AF2"))
+                 icon: "ai", color: "#BF5AF2"))
             .Add(Row("Voice typing", "Hold the voice key and talk — your words appear where you type.",
-                 icon: "mic", accent: "#FF6B7A"))
+                 icon: "mic", color: "#FF6B7A"))
             .Add(Row("Memory Sync", "Your learned words and languages follow you to every computer, end-to-end encrypted. Coming soon.",
-                 icon: "cloud", accent: "#0A84FF"))
+                 icon: "cloud", color: "#0A84FF"))
             .Add(Row("Lumina Pass", "Password manager with passkeys and a browser extension. Coming soon.",
-                 icon: "key", accent: "#30D158")));
+                 icon: "key", color: "#30D158")));
 
         host.Children.Add(Hint("New accounts get a free Pro trial."));
     }

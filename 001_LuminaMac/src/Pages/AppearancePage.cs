@@ -5,6 +5,7 @@ using Avalonia.Media;
 using Lumina.Core;
 using Lumina.Mac.Native;
 using Lumina.Mac.Ui;
+using Page = Lumina.Mac.Ui.Page;
 
 namespace Lumina.Mac.Pages;
 

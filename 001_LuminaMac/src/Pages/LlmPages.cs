@@ -7,6 +7,7 @@ using Avalonia.Media;
 using Lumina.Core;
 using Lumina.Mac.Native;
 using Lumina.Mac.Ui;
+using Page = Lumina.Mac.Ui.Page;
 
 namespace Lumina.Mac.Pages;
 
@@ -33,7 +34,7 @@ public sealed class GrammarPage : Page
         {
             // A category missing from the saved map reads as enabled, so new categories are
             // checked until the user turns them off; the setter adds the key on first change.
-            cats.Add(ToggleRow(c.Label, note: "", () => S.GrammarCategories.GetValueOrDefault(key, true), v => S.GrammarCategories[key] = v, "check", c.Color));
+            cats.Add(ToggleRow(c.Label, desc: "", () => S.GrammarCategories.GetValueOrDefault(key, true), v => S.GrammarCategories[key] = v, "check", c.Colour));
         }
         Body.Children.Add(cats);
 

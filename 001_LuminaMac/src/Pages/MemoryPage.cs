@@ -12,6 +12,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Lumina.Core;
 using Lumina.Mac.Ui;
+using Page = Lumina.Mac.Ui.Page;
 
 namespace Lumina.Mac.Pages;
 

@@ -5,6 +5,7 @@ using Avalonia.Media;
 using Lumina.Core;
 using Lumina.Mac.Native;
 using Lumina.Mac.Ui;
+using Page = Lumina.Mac.Ui.Page;
 
 namespace Lumina.Mac.Pages;
 
@@ -25,11 +26,11 @@ public sealed class OverviewPage : Page
         Body.Children.Add(new Card()
             .Add(ToggleRow("Word suggestions",
                 $"{HotkeySpec.FormatMac(S.AcceptKey)} accepts, numbered choices with {(string.IsNullOrEmpty(S.PickModifier) ? "—" : HotkeySpec.FormatMac(S.PickModifier + "+1").TrimEnd('1'))}1…9.",
-                () => S.Suggestions, v => S.Suggestions = v, icon: "keyboard", accent: "#7C8CFF"))
+                () => S.Suggestions, v => S.Suggestions = v, icon: "keyboard", color: "#7C8CFF"))
             .Add(ToggleRow("Autocorrect", "Fix typos as you press space. Press Delete once to undo.",
-                () => S.Autocorrect, v => S.Autocorrect = v, icon: "check", accent: "#FF9F0A"))
+                () => S.Autocorrect, v => S.Autocorrect = v, icon: "check", color: "#FF9F0A"))
             .Add(ToggleRow("Grammar checking", "Review each sentence after you finish it.",
-                () => S.Grammar, v => S.Grammar = v, icon: "grammar", accent: "#BF5AF2")));
+                () => S.Grammar, v => S.Grammar = v, icon: "grammar", color: "#BF5AF2")));
 
         var learn = new Button { Content = "Learn more" };
         learn.Classes.Add("primary");
@@ -95,7 +96,7 @@ public sealed class OverviewPage : Page
                     ? new TextBlock { Text = "✓ Allowed", Foreground = Look.Brush(Look.Good), FontWeight = FontWeight.SemiBold }
                     : OpenButton(pane, request),
                 icon: granted ? "check" : "info",
-                accent: granted ? "#30D158" : "#FFB340"));
+                color: granted ? "#30D158" : "#FFB340"));
         }
         perms.Children.Add(card);
     }

@@ -3,6 +3,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Lumina.Core;
 using Lumina.Mac.Ui;
+using Page = Lumina.Mac.Ui.Page;
 
 namespace Lumina.Mac.Pages;
 
@@ -21,8 +22,8 @@ public sealed class PlaygroundPage : Page
         Body.Children.Add(new Border { Margin = new Avalonia.Thickness(0, 12, 0, 0), Child = box });
         Body.Children.Add(Section("Try this"));
         Body.Children.Add(new Card()
-            .Add(Row("Type “i think teh ”", "Autocorrect fixes it as you press space; press Delete once to undo.", icon: "check", accent: "#FF9F0A"))
-            .Add(Row("Type “tha”", $"Pick a suggestion with {HotkeySpec.FormatMac(S.AcceptKey)} or the numbered choices.", icon: "keyboard", accent: "#7C8CFF"))
-            .Add(Row("Type “I think their going home. ”", "The fix appears right by your text — Tab applies it.", icon: "grammar", accent: "#BF5AF2")));
+            .Add(Row("Type “i think teh ”", "Autocorrect fixes it as you press space; press Delete once to undo.", icon: "check", color: "#FF9F0A"))
+            .Add(Row("Type “tha”", $"Pick a suggestion with {HotkeySpec.FormatMac(S.AcceptKey)} or the numbered choices.", icon: "keyboard", color: "#7C8CFF"))
+            .Add(Row("Type “I think their going home. ”", "The fix appears right by your text — Tab applies it.", icon: "grammar", color: "#BF5AF2")));
     }
 }

@@ -200,6 +200,7 @@ public sealed class ShortcutsPage : Ui.Page {
         // Only the loudest value since the last tick is kept, so short peaks between timer ticks
         // still show on the bar.
         rec.Level += l => level = Math.Max(level, l);
+        var test = new Button { Content = "Test" };
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(60) };
         timer.Tick += (_, _) => {
             // Square root lifts quiet input before the 1.5 gain; the bar fills at level ≈ 0.44.
@@ -210,7 +211,6 @@ public sealed class ShortcutsPage : Ui.Page {
             level *= .4f;
             if (rec.Elapsed > TimeSpan.FromSeconds(6)) Stop();           // a test runs six seconds at most
         };
-        var test = new Button { Content = "Test" };
         void Stop() { timer.Stop(); rec.Stop(false); fill.Width = 0; test.Content = "Test"; }
         test.Click += (_, _) => {
             // The same button starts and stops a test, and Stop also runs on the six-second limit

@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using Lumina.App.Game;
 using Lumina.Core;
 using Lumina.Mac.Ui;
+using Page = Lumina.Mac.Ui.Page;
 
 namespace Lumina.Mac.Pages;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Lumina.Core;
 using Lumina.Mac.Ui;
+using Page = Lumina.Mac.Ui.Page;
 using static Lumina.Core.Romanized;
 
 namespace Lumina.Mac.Pages;

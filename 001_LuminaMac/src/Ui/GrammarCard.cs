@@ -185,7 +185,7 @@ public sealed class GrammarCard : Overlay
         };
         msg.Text = x.Message;
 
-        why.Text = GrammarInfo.Info.TryGetValue(x.Rule, out var info) ? info.Why : "";
+        why.Text = GrammarInfo.Info.TryGetValue(x.Rule, out var info) ? info.Message : "";
         var (before, after) = x.Example;
         example.Inlines = before.Length == 0
             ? new InlineCollection()

@@ -51,7 +51,7 @@ public abstract class Page : UserControl
         new() { Text = text, Classes = { "dim" }, FontSize = 12.5, Margin = new Thickness(4, 8, 4, 0) };
 
     /// <summary>One row inside a card: optional icon, title, description, control.</summary>
-    protected static Grid Row(string title, string desc, Control? control, string icon = "",
+    protected static Grid Row(string title, string desc = "", Control? control = null, string icon = "",
         string color = "#7C8CFF")
     {
         var g = new Grid { Margin = new Thickness(14, 11), MinHeight = 34 };

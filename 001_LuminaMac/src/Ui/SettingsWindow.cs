@@ -107,6 +107,7 @@ public sealed class SettingsWindow : Window
             side.Children.Add(b);
         }
         side.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(Look.Hairline) });
+        status.Margin = new Thickness(6, 8, 0, 0); side.Children.Add(status);
         side.Children.Add(new TextBlock { Margin = new Thickness(6, 8, 0, 0), Text = "© 2026 Lumina", FontSize = 10, Classes = { "faint" } });
         var sidebar = new Border
         {
