@@ -13,7 +13,7 @@ namespace Lumina.Mac;
 /// </summary>
 public sealed class MacAccount
 {
-    const string ApiBase = "https://lumina.example";
+    static readonly string ApiBase = Environment.GetEnvironmentVariable("LUMINA_API") ?? "https://lumina.example";
 
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 

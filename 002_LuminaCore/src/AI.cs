@@ -21,7 +21,7 @@ public sealed class AiClient
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(45) };
 
-    public const string CloudBase = "https://service.example/api";
+    public static readonly string CloudBase = Environment.GetEnvironmentVariable("LUMINA_CLOUD") ?? "https://service.example/api";
 
     private Settings settings;
     private Func<string> accountToken;

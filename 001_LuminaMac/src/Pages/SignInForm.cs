@@ -183,7 +183,7 @@ public sealed class SignInForm : ContentControl
         var problem = await account.SignInWithPasswordAsync(mail, pwBox.Text!);
         pwSend.Content = "Sign in";
         pwSend.IsEnabled = true;
-        if (problem == null)
+        if (problem == account.Token)
         {
             // The password is cleared only after a successful sign-in; on failure it stays so the
             // person can correct it.
