@@ -59,6 +59,13 @@ public sealed class MacAccount
         return true;
     }
 
+    /// <summary>The address the user signs in with is kept in settings, where Email reads it.</summary>
+    void RememberEmail(string email)
+    {
+        gb.AccountEmail = email.Trim();
+        gb.Save();
+    }
+
     void Save(string? value)
     {
         // Field, Keychain and listeners are updated together; passing null clears the Keychain
@@ -89,6 +96,7 @@ public sealed class MacAccount
             // text when given.
             if (!r.IsSuccessStatusCode || string.IsNullOrEmpty(tok))
                 return data["error"]?.GetValue<string>() ?? "Couldn't sign in. Please try again.";
+            RememberEmail(email);
             Save(tok);
             // Plan is fetched before returning so callers see it as soon as sign-in completes.
             await RefreshAsync();
@@ -123,6 +131,7 @@ public sealed class MacAccount
             if (!r.IsSuccessStatusCode || id is null || secret is null)
                 return (null, data["error"]?.GetValue<string>()
                     ?? "Couldn't send the email. Please try again.");
+            RememberEmail(email);
             return (new LinkRequest(id, secret, code ?? ""), null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
