@@ -54,7 +54,7 @@ public sealed class Settings
     public string PauseHotkey { get; set; } = "";
     public string RewriteHotkey { get; set; } = "";
     public string SummarizeHotkey { get; set; } = "";
-    public string AiSource { get; set; } = "builtin";
+    public string AiSource { get; set; } = "lumina";
     public bool LlmEnabled { get; set; }
     public string LlmEndpoint { get; set; } = "http://localhost:11434/v1";
     public string LlmModel { get; set; } = "llama3.2";
