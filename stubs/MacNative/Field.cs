@@ -29,13 +29,15 @@ public static class Field
 
     public static string SelectedText() => Box?.SelectedText ?? "";
 
-    /// <summary>Puts text in place of the selection, leaving the caret after it.</summary>
+    /// <summary>Puts text in place of the selection and selects it, so a later fix to the same
+    /// selection finds it again.</summary>
     public static void ReplaceSelection(string text)
     {
         if (Box is not { } b) return;
         int start = Math.Min(b.SelectionStart, b.SelectionEnd), end = Math.Max(b.SelectionStart, b.SelectionEnd);
         b.Text = (b.Text ?? "")[..start] + text + (b.Text ?? "")[end..];
-        b.SelectionStart = b.SelectionEnd = b.CaretIndex = start + text.Length;
+        b.SelectionStart = start;
+        b.SelectionEnd = start + text.Length;
     }
 
     /// <summary>Deletes <paramref name="backspaces"/> characters before the caret, then types text there.</summary>

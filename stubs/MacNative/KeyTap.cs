@@ -25,7 +25,12 @@ public static class KeyTap
         InputElement.KeyDownEvent.AddClassHandler<Window>((w, e) => e.Handled |= Send(w, new KeyEvent("down", Name(e.Key), Mods(e.KeyModifiers))), RoutingStrategies.Tunnel);
         InputElement.KeyUpEvent.AddClassHandler<Window>((w, e) => e.Handled |= Send(w, new KeyEvent("up", Name(e.Key), Mods(e.KeyModifiers))), RoutingStrategies.Tunnel);
         // A click moves the caret; clicks on the floating overlays, which never take focus, do not.
-        InputElement.PointerPressedEvent.AddClassHandler<Window>((w, _) => { if (w.Focusable) Send(w, new KeyEvent("click", "", "")); }, RoutingStrategies.Tunnel);
+        InputElement.PointerPressedEvent.AddClassHandler<Window>((w, _) =>
+        {
+            if (!w.Focusable) return;
+            Workspace.Focus(w);
+            Send(w, new KeyEvent("click", "", ""));
+        }, RoutingStrategies.Tunnel);
         InputElement.TextInputEvent.AddClassHandler<Window>((w, e) => e.Handled |= Send(w, new KeyEvent("text", "", "", e.Text ?? "")), RoutingStrategies.Tunnel);
     }
 

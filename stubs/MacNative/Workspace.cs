@@ -23,18 +23,25 @@ public static class Workspace
 
     [DllImport("libX11.so.6")] static extern nint XOpenDisplay(nint name);
     [DllImport("libX11.so.6")] static extern int XRaiseWindow(nint display, nint window);
+    [DllImport("libX11.so.6")] static extern int XSetInputFocus(nint display, nint window, int revertTo, nint time);
     [DllImport("libX11.so.6")] static extern int XFlush(nint display);
     static nint display;
 
     /// <summary>Brings a window to the front without activating it (orderFrontRegardless): on X11,
     /// which keeps a window where it was created unless a window manager restacks it, it is raised.</summary>
-    public static void OrderFront(Window w)
+    public static void OrderFront(Window w) => X11(w, XRaiseWindow);
+
+    /// <summary>Gives a clicked window the keyboard, as a desktop does on a click; without a window
+    /// manager the keyboard would otherwise follow the pointer onto the floating overlays.</summary>
+    public static void Focus(Window w) => X11(w, (d, h) => XSetInputFocus(d, h, 2, 0));
+
+    static void X11(Window w, Func<nint, nint, int> call)
     {
         if (!OperatingSystem.IsLinux() || w.TryGetPlatformHandle() is not { } h) return;
         try
         {
             if (display == 0) display = XOpenDisplay(0);
-            if (display != 0) { XRaiseWindow(display, h.Handle); XFlush(display); }
+            if (display != 0) { call(display, h.Handle); XFlush(display); }
         }
         catch (DllNotFoundException) { }
     }

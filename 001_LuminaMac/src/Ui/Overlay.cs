@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Lumina.Mac.Native;
 
 namespace Lumina.Mac.Ui;
@@ -27,6 +28,9 @@ public abstract class Overlay : Window
         ShowInTaskbar = false;
         CanResize = false;
         Focusable = false;
+        // Nothing inside takes the keyboard either, so a click on a button here leaves the caret in
+        // the field being typed in.
+        Styles.Add(new Style(x => x.Is<Control>()) { Setters = { new Setter(FocusableProperty, false) } });
         SizeToContent = SizeToContent.WidthAndHeight;
         Background = Brushes.Transparent;
         TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
