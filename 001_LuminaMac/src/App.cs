@@ -54,7 +54,9 @@ public sealed class App : Avalonia.Application
         // Heal a session that expired while Lumina was closed.
         Ctrl.Account.RefreshAsync();
 
-        desktop.ShutdownRequested += (_, _) => Ctrl.Shutdown();
+        // Exit, not ShutdownRequested: the tray's Quit (Shutdown()) never raises the request, and a
+        // request can still be cancelled.
+        desktop.Exit += (_, _) => Ctrl.Shutdown();
 
         // Onboarding takes priority over the settings window; --hidden or the start-hidden setting
         // only keeps settings closed, never the sign-in.

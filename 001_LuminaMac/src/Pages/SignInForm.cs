@@ -192,7 +192,7 @@ public sealed class SignInForm : ContentControl
         }
         else
         {
-            pwError.Text = problem;
+            pwError.Text = Say(problem);
             pwError.IsVisible = true;
         }
     }
@@ -329,7 +329,10 @@ public sealed class SignInForm : ContentControl
         }
     }
 
-    private void ShowError(string message) { error.Text = message; error.IsVisible = true; }
+    private void ShowError(string message) { error.Text = Say(message); error.IsVisible = true; }
+    /// <summary>The account's "NetworkError" marker, said in words.</summary>
+    private static string Say(string problem) =>
+        problem == "NetworkError" ? "Can't reach Lumina. Check your connection and try again." : problem;
     /// <summary>
     /// Clearing pending first means a late poll tick or reattach cannot restart polling after
     /// sign-in.
