@@ -30,12 +30,18 @@ public static class Field
     public static string SelectedText() => Box?.SelectedText ?? "";
 
     /// <summary>Puts text in place of the selection, leaving the caret after it.</summary>
-    public static void ReplaceSelection(string text)
+    public static void ReplaceSelection(string text) => ReplaceSelection(text, false);
+
+    /// <summary>Puts text in place of the selection, leaving the caret after it, or with
+    /// <paramref name="select"/> the new text selected (on macOS: AXSelectedText, then
+    /// AXSelectedTextRange over what was put there).</summary>
+    public static void ReplaceSelection(string text, bool select)
     {
         if (Box is not { } b) return;
         int start = Math.Min(b.SelectionStart, b.SelectionEnd), end = Math.Max(b.SelectionStart, b.SelectionEnd);
         b.Text = (b.Text ?? "")[..start] + text + (b.Text ?? "")[end..];
         b.SelectionStart = b.SelectionEnd = b.CaretIndex = start + text.Length;
+        if (select) b.SelectionStart = start;
     }
 
     /// <summary>Deletes <paramref name="backspaces"/> characters before the caret, then types text there.</summary>

@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Lumina.Mac.Native;
 
 namespace Lumina.Mac.Ui;
@@ -30,6 +32,9 @@ public abstract class Overlay : Window
         SizeToContent = SizeToContent.WidthAndHeight;
         Background = Brushes.Transparent;
         TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
+        // Nothing inside takes focus either: a click on a card's button would otherwise move the
+        // keyboard focus off the text box being typed in, and the fix it applies would go nowhere.
+        Styles.Add(new Style(x => x.Is<InputElement>()) { Setters = { new Setter(FocusableProperty, false) } });
     }
 
     /// <summary>What the glass surface holds.</summary>
