@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Lumina.Mac.Native;
@@ -28,12 +29,12 @@ public abstract class Overlay : Window
         ShowInTaskbar = false;
         CanResize = false;
         Focusable = false;
-        // Nothing inside takes the keyboard either, so a click on a button here leaves the caret in
-        // the field being typed in.
-        Styles.Add(new Style(x => x.Is<Control>()) { Setters = { new Setter(FocusableProperty, false) } });
         SizeToContent = SizeToContent.WidthAndHeight;
         Background = Brushes.Transparent;
         TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
+        // Nothing inside takes focus either: a click on a card's button would otherwise move the
+        // keyboard focus off the text box being typed in, and the fix it applies would go nowhere.
+        Styles.Add(new Style(x => x.Is<InputElement>()) { Setters = { new Setter(FocusableProperty, false) } });
     }
 
     /// <summary>What the glass surface holds.</summary>
