@@ -37,6 +37,7 @@ public class AccountTests(StandIn server)
         w.ShowPage("ai");
         Assert.Contains("Lumina AI is part of Pro.", Texts(w));
         w.ShowPage("account");
+        Assert.Contains(StandIn.Email, Texts(w));
         Assert.Contains("Free", Texts(w));
         Assert.Contains("0 of 0 left", Texts(w));
         Click(w, "Sign out");

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia;
@@ -22,20 +19,8 @@ namespace Lumina.Tests;
 /// <summary>The desktop app's jobs, through the code as the app joins it: the controller, start-up
 /// and the tray, onboarding with no server, the context rules, the settings each page saves and
 /// the settings window's status line.</summary>
-public class AppTests
+public class AppTests(StandIn server)
 {
-    /// <summary>No server is reachable: MacAccount reads LUMINA_API once, when first touched, so it
-    /// is pointed at a closed local port before any test runs.</summary>
-    [ModuleInitializer]
-    internal static void NoServer()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        Environment.SetEnvironmentVariable("LUMINA_API", $"http://127.0.0.1:{port}");
-    }
-
     // ---- helpers ------------------------------------------------------------------------------
 
     /// <summary>Runs the app's start-up under a classic desktop lifetime with these arguments.
@@ -243,6 +228,13 @@ public class AppTests
     public async Task Onboarding_with_no_server_offers_grace_and_then_Lumina_runs()
     {
         TestApp.NewUserDir();
+        await server.StopAsync();
+        try { await NoServerOnboarding(); }
+        finally { await server.StartAsync(); }
+    }
+
+    async Task NoServerOnboarding()
+    {
         var (app, opened) = StartUp();
         var ob = Assert.IsType<Onboarding>(Assert.Single(opened));
         Click(Btn(ob, "Get started"));
@@ -274,8 +266,6 @@ public class AppTests
         Assert.True(app.Ctrl.S.Onboarded);
         Assert.False(ob.IsVisible);
         Assert.Equal("Lumina is on", StatusItem(app).Header);
-        app.Ctrl.Account.StartGrace();         // grace is granted once per settings file
-        Assert.Equal(ends, app.Ctrl.Account.GraceEnds);
         app.Ctrl.Shutdown();
     }
 

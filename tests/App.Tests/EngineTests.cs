@@ -14,101 +14,6 @@ using Lumina.Mac.Ui;
 
 namespace Lumina.Tests;
 
-/// <summary>
-/// The app as a person uses it on the Playground page: a headless settings window, keys typed into
-/// its text box through the keyboard tap, and the text box's text and the overlays asserted.
-/// </summary>
-public sealed class Playground : IDisposable
-{
-    public readonly MacController Ctrl;
-    public readonly SettingsWindow W;
-    public readonly TextBox Box;
-    public Settings S => Ctrl.S;
-    public TypingEngine Engine => Ctrl.Engine;
-    public string Text => Box.Text ?? "";
-    /// <summary>The pill's items when it is on show, otherwise none.</summary>
-    public List<string> Offered => Ctrl.Popup.IsVisible ? [.. Ctrl.Popup.View.Items] : [];
-
-    public Playground(Action<Settings>? configure = null)
-    {
-        TestApp.NewUserDir();
-        Ctrl = new MacController();
-        configure?.Invoke(Ctrl.S);
-        Ctrl.Engine.Locked = false;                 // the real app locks while signed out
-        Ctrl.Start();
-        Ctrl.Lexicon.Ready.Wait();
-        W = new SettingsWindow(Ctrl);
-        W.Show();
-        W.ShowPage("playground");
-        Run();
-        Box = W.GetVisualDescendants().OfType<TextBox>().Single();
-        Box.Focus();
-        Run();
-    }
-
-    public static void Run() => Dispatcher.UIThread.RunJobs();
-
-    /// <summary>Types text one character at a time, as typed text reaches a window.</summary>
-    public Playground Type(string text)
-    {
-        foreach (var ch in text)
-        {
-            if (ch == '\n') { Press(PhysicalKey.Enter); continue; }
-            W.KeyTextInput(ch.ToString());
-            Run();
-        }
-        return this;
-    }
-
-    /// <summary>Presses and releases a key (QWERTY layout) with modifiers.</summary>
-    public Playground Press(PhysicalKey key, RawInputModifiers mods = RawInputModifiers.None)
-    {
-        W.KeyPressQwerty(key, mods);
-        Run();
-        W.KeyReleaseQwerty(key, mods);
-        Run();
-        return this;
-    }
-
-    /// <summary>Runs the UI thread until the condition holds (grammar is checked off it), at most
-    /// <paramref name="ms"/> milliseconds.</summary>
-    public static bool Until(Func<bool> cond, int ms = 5000)
-    {
-        for (int i = 0; i < ms / 10 && !cond(); i++) { Run(); Thread.Sleep(10); }
-        Run();
-        return cond();
-    }
-
-    /// <summary>A left click in the middle of a control, through the window that holds it.</summary>
-    public static void Click(Control c)
-    {
-        Run();
-        var top = TopLevel.GetTopLevel(c)!;
-        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), top)!.Value;
-        top.MouseDown(p, MouseButton.Left);
-        top.MouseUp(p, MouseButton.Left);
-        Run();
-    }
-
-    /// <summary>The visible button of an overlay whose caption is <paramref name="caption"/>.</summary>
-    public static Button Button(Control root, string caption) =>
-        root.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == caption && b.IsEffectivelyVisible);
-
-    /// <summary>Every text a control shows in its text blocks (runs included).</summary>
-    public static string Shown(Control root) =>
-        string.Join("\n", root.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible)
-            .Select(t => t.Inlines is { Count: > 0 } ins ? string.Concat(ins.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text)) : t.Text));
-
-    public void Dispose()
-    {
-        Ctrl.Popup.Dismiss();
-        Engine.Badge.Dismiss();
-        Engine.Card.Dismiss();
-        W.Hide();
-        Ctrl.Shutdown();
-        Run();
-    }
-}
 
 public class EngineTests
 {
@@ -435,7 +340,7 @@ public class EngineTests
     public void The_tap_spells_modifiers_in_the_order_Matches_expects()
     {
         using var p = new Playground(s => s.PauseHotkey = "cmd+shift+alt+ctrl+f5");
-        p.W.KeyPress(Key.F5, RawInputModifiers.Meta | RawInputModifiers.Shift | RawInputModifiers.Alt | Ctrl, PhysicalKey.F5, null);
+        p.Window.KeyPress(Key.F5, RawInputModifiers.Meta | RawInputModifiers.Shift | RawInputModifiers.Alt | Ctrl, PhysicalKey.F5, null);
         Playground.Run();
         Assert.True(p.Engine.Paused);
     }
@@ -446,7 +351,7 @@ public class EngineTests
         using var p = new Playground();
         p.Type("tha");
         Assert.True(p.Ctrl.Popup.IsVisible);
-        p.W.Title = "Another window";
+        p.Window.Title = "Another window";
         p.Type("n");
         Assert.Equal("n", p.Ctrl.Tracker.Word);                     // "tha" was forgotten
         Assert.False(p.Ctrl.Popup.IsVisible);
@@ -472,7 +377,7 @@ public class EngineTests
     {
         using var p = new Playground();
         p.Type("tha");
-        p.W.ShowPage("typing");
+        p.Window.ShowPage("typing");
         p.Type("t");
         Assert.Equal("Lumina's own windows", p.Ctrl.Ctxt.Cur.Reason);
         Assert.False(p.Ctrl.Popup.IsVisible);
