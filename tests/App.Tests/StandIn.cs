@@ -4,15 +4,7 @@ using System.Globalization;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using Avalonia.Controls;
-using Avalonia.Headless;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
-using Avalonia.Threading;
-using Lumina.Core;
 using Lumina.Mac;
-using Lumina.Mac.Ui;
 
 [assembly: AssemblyFixture(typeof(Lumina.Tests.StandIn))]
 // The app keeps its state per process (APPDATA, the keyboard tap, the window typed in), and async
