@@ -22,8 +22,8 @@ public static class KeyTap
         handler = onEvent;
         if (hooked) return;
         hooked = true;
-        InputElement.KeyDownEvent.AddClassHandler<Window>((w, e) => e.Handled |= Send(w, new KeyEvent("down", Name(e.Key), Mods(e.KeyModifiers))), RoutingStrategies.Tunnel);
-        InputElement.KeyUpEvent.AddClassHandler<Window>((w, e) => e.Handled |= Send(w, new KeyEvent("up", Name(e.Key), Mods(e.KeyModifiers))), RoutingStrategies.Tunnel);
+        InputElement.KeyDownEvent.AddClassHandler<Window>((w, e) => e.Handled |= Send(w, new KeyEvent("down", Name(e.Key), Mods(e.KeyModifiers & ~Own(e.Key)))), RoutingStrategies.Tunnel);
+        InputElement.KeyUpEvent.AddClassHandler<Window>((w, e) => e.Handled |= Send(w, new KeyEvent("up", Name(e.Key), Mods(e.KeyModifiers & ~Own(e.Key)))), RoutingStrategies.Tunnel);
         // A click moves the caret; clicks on the floating overlays, which never take focus, do not.
         InputElement.PointerPressedEvent.AddClassHandler<Window>((w, _) =>
         {
@@ -41,6 +41,14 @@ public static class KeyTap
         Workspace.TypingIn = w;
         return handler?.Invoke(e) == true;
     }
+
+    /// <summary>A modifier key's own flag, which the real tap does not count among the modifiers held
+    /// with it: Right Alt alone is "altgr", not "alt" + "altgr".</summary>
+    static KeyModifiers Own(Key k) => k switch
+    {
+        Key.LeftCtrl or Key.RightCtrl => KeyModifiers.Control, Key.LeftAlt or Key.RightAlt => KeyModifiers.Alt,
+        Key.LeftShift or Key.RightShift => KeyModifiers.Shift, Key.LWin or Key.RWin => KeyModifiers.Meta, _ => KeyModifiers.None,
+    };
 
     static string Mods(KeyModifiers m) => string.Join("+", new[]
     {

@@ -343,6 +343,27 @@ public class AppTests(StandIn server)
     }
 
     [AvaloniaFact]
+    public void Shortcuts_page_refuses_a_bare_key_but_not_a_shortcut_left_unset()
+    {
+        TestApp.NewUserDir();
+        var ctrl = new MacController();
+        var w = new SettingsWindow(ctrl);
+        w.Show();
+        w.ShowPage("shortcuts");
+        TextBlock Warning(string title) => (TextBlock)Find<StackPanel>(w, p => p.Children is [Grid row, TextBlock]
+            && row.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == title)).Children[1];
+
+        foreach (var title in new[] { "Lumina AI actions", "Summarize", "Pause / resume Lumina" })
+            Assert.False(Warning(title).IsVisible, title);     // None on a fresh install: not set, not refused
+        ctrl.S.PauseHotkey = "p";
+        w.ShowPage("shortcuts");
+        Assert.True(Warning("Pause / resume Lumina").IsVisible);
+        Assert.StartsWith("Global shortcuts need at least one modifier", Warning("Pause / resume Lumina").Text);
+        w.Close();
+        ctrl.Shutdown();
+    }
+
+    [AvaloniaFact]
     public void Memory_page_adds_a_shortcut_that_survives_export_forget_and_import()
     {
         var dir = TestApp.NewUserDir();

@@ -90,6 +90,15 @@ public class EngineTests
     }
 
     [AvaloniaFact]
+    public void With_the_pick_modifier_Off_digits_are_typed()
+    {
+        using var p = new Playground(s => s.PickModifier = "");
+        p.Type("tha");
+        p.Press(PhysicalKey.Digit2).Type("2");
+        Assert.Equal("tha2", p.Text);
+    }
+
+    [AvaloniaFact]
     public void A_click_on_the_pill_inserts_that_choice()
     {
         using var p = new Playground();

@@ -28,18 +28,22 @@ public class VoiceTests(StandIn server)
         Assert.True(p.ExitCode == 0, $"{exe} failed");
     }
 
-    /// <summary>The Playground with voice typing on F8 and the microphone playing the clip (or none).</summary>
+    /// <summary>The Playground with voice typing on its default key, Right Alt, and the microphone
+    /// playing the clip (or none).</summary>
     static Playground Voice(string? mic)
     {
         Environment.SetEnvironmentVariable("LUMINA_MIC_WAV", mic);
-        return new(s => (s.VoiceTyping, s.VoiceKey) = (true, "f8"));
+        return new(s => s.VoiceTyping = true);
     }
 
+    /// <summary>Right Alt goes down with the Alt flag set, as X11 reports it.</summary>
     static Task Hold(Playground p, double seconds)
     {
-        p.Window.KeyPressQwerty(PhysicalKey.F8, RawInputModifiers.None);
+        p.Window.KeyPressQwerty(PhysicalKey.AltRight, RawInputModifiers.Alt);
         return Idle(seconds);
     }
+
+    static void Release(Playground p) => p.Window.KeyReleaseQwerty(PhysicalKey.AltRight, RawInputModifiers.Alt);
 
     [AvaloniaFact]
     public async Task Holding_the_voice_key_types_what_was_said()
@@ -54,7 +58,7 @@ public class VoiceTests(StandIn server)
         await WaitFor(() => Texts(pill).Contains("0:02"), 10, "two seconds of talking");
         Assert.Contains(pill.GetLogicalDescendants().OfType<Rectangle>(), bar => bar.Height > 3);   // the level moves
 
-        p.Window.KeyReleaseQwerty(PhysicalKey.F8, RawInputModifiers.None);
+        Release(p);
         Assert.Contains("Transcribing…", Texts(pill));
         await WaitFor(() => !pill.IsVisible, 60, "the transcript");
         Assert.Null(p.Toast);
@@ -68,19 +72,19 @@ public class VoiceTests(StandIn server)
         await server.SignInNewAsync(p.Ctrl.Account);          // free: anything sent comes back refused
         var pill = p.Ctrl.Engine.Pill;
 
-        p.Press(PhysicalKey.F8);                              // a quick tap
+        p.Press(PhysicalKey.AltRight, RawInputModifiers.Alt); // a quick tap
         Assert.False(pill.IsVisible);
 
         await Hold(p, 0.8);
         p.Press(PhysicalKey.Escape);                          // cancel while holding
         Assert.False(pill.IsVisible);
-        p.Window.KeyReleaseQwerty(PhysicalKey.F8, RawInputModifiers.None);
+        Release(p);
         await Idle(1);
         Assert.Null(p.Toast);
         Assert.Equal("", p.Box.Text ?? "");
 
         await Hold(p, 0.8);
-        p.Window.KeyReleaseQwerty(PhysicalKey.F8, RawInputModifiers.None);
+        Release(p);
         await WaitFor(() => p.Toast is not null, 20, "the refusal");
         Assert.Contains("Voice typing is part of Pro.", Texts(p.Toast!));
         Assert.False(pill.IsVisible);
@@ -90,7 +94,7 @@ public class VoiceTests(StandIn server)
     public async Task Without_a_microphone_the_key_says_so()
     {
         using var p = Voice(null);
-        p.Press(PhysicalKey.F8);
+        p.Press(PhysicalKey.AltRight, RawInputModifiers.Alt);
         await WaitFor(() => p.Toast is not null, 5, "the toast");
         Assert.Contains("Microphone unavailable", Texts(p.Toast!));
         Assert.False(p.Ctrl.Engine.Pill.IsVisible);

@@ -150,6 +150,7 @@ public sealed class ShortcutsPage : Ui.Page {
     /// <summary>A hard refusal, a softer note, or nothing. Same regardless of which field asks.</summary>
     (string? block, string? note) Check(Binding b, string spec) {
         var (mods, key) = HotkeySpec.Parse(spec);
+        if (key.Length == 0) return (null, null);                  // not set: nothing to refuse or note
         // A global shortcut with no modifier would catch a plain key press everywhere, so this is
         // a hard refusal rather than a note.
         if (b.Global && mods.Length == 0) return ("Global shortcuts need at least one modifier (⌃, ⌥, ⇧ or ⌘).", null);
