@@ -1,4 +1,10 @@
+using System.Reflection;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Lumina.App.Game;
+using Lumina.Mac.Pages;
+using Lumina.Tests;
 
 namespace Lumina.App.Tests;
 
@@ -158,5 +164,29 @@ public class TypingSessionTests
         Assert.Equal(all.Length, all.Select(c => c.Key).Distinct().Count());
         Assert.Equal(cfg.Key, new GameConfig(GameMode.MyWords, 25, false, false).Key);
         Assert.Contains("30", new GameConfig(GameMode.Time, 30, false, false).Label);
+    }
+
+    [AvaloniaFact]
+    public void Enter_or_Tab_on_the_results_starts_a_new_test_that_takes_typing_at_once()
+    {
+        using var p = new Playground();
+        p.Window.ShowPage("game");
+        Playground.Run();
+        var page = p.Window.GetLogicalDescendants().OfType<TypingGamePage>().Single();
+        TypingSession Session() => (TypingSession)typeof(TypingGamePage).GetField("session", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+        Playground.Click(p.Window, "Words");
+        Playground.Click(p.Window, "10");
+
+        foreach (var key in new[] { PhysicalKey.Enter, PhysicalKey.Tab })
+        {
+            var done = Session();
+            p.Type(string.Join(" ", done.Words));
+            Assert.Contains("↩ next    Tab retry", Playground.Texts(p.Window));
+            p.Press(key);
+            Assert.NotSame(done, Session());
+            Assert.DoesNotContain("↩ next    Tab retry", Playground.Texts(p.Window));
+            p.Type(Session().Words[0][..1]);                  // no click needed: the new test takes the key
+            Assert.True(Session().Started);
+        }
     }
 }

@@ -44,7 +44,7 @@ public sealed class TypingGamePage : Page
         clock = new TextBlock { FontSize = 30, FontWeight = FontWeight.SemiBold };
         live = new TextBlock { Classes = { "dim" }, FontSize = 15, VerticalAlignment = VerticalAlignment.Center };
         prompt = new TextBlock { FontSize = 26, TextWrapping = TextWrapping.Wrap, LineHeight = 44 };
-        results = new StackPanel { IsVisible = false, Spacing = 14 };
+        results = new StackPanel { IsVisible = false, Spacing = 14, Focusable = true };
         modes = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
 
         Body.Children.Add(header);
@@ -77,6 +77,8 @@ public sealed class TypingGamePage : Page
             Render();
         }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         promptBox.AddHandler(InputElement.KeyDownEvent, OnKey, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        // The results take the keyboard while they show, so Enter and Tab reach OnKey there too.
+        results.AddHandler(InputElement.KeyDownEvent, OnKey, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         // The 100 ms tick keeps the countdown and live speeds moving when no key is pressed; it
         // also lets Render notice a timed test running out and show results.
         tick.Tick += (_, _) => { session.Tick(Now); Render(); };
@@ -232,7 +234,7 @@ public sealed class TypingGamePage : Page
         Button again = new() { Content = "Retry same words" }; again.Click += (_, _) => NewTest(sameWords: true);
         results.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { next, again, new TextBlock { Text = "↩ next    Tab retry", Classes = { "dim" }, VerticalAlignment = VerticalAlignment.Center } } });
         results.IsVisible = true;
-        promptBox.Focus();
+        results.Focus();
     }
 
     private static StackPanel Stat(string label, string value, Color color, double size) => new()
