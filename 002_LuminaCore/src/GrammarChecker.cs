@@ -104,12 +104,7 @@ public sealed class GrammarChecker
                     // Learn from rejections: drop a suggestion the user has
                     // previously told us to stop making.
                     if (_store != null && _store.IsGrammarIgnored(issue.Rule, (issue.Original ?? "").ToLowerInvariant())) continue;
-                    var beforeFull = Sl(text, Math.Max(0, issue.Start - 22), issue.Start);
-                    var afterFull = Sl(text, issue.End, issue.End + 22);
-                    // The context window is 22 characters on each side. An ellipsis marks text cut
-                    // off beyond it. Newlines become spaces so the context stays on one line.
-                    issue.CtxBefore = (issue.Start > 22 ? "…" : "") + beforeFull.Replace("\n", " ");
-                    issue.CtxAfter = afterFull.Replace("\n", " ") + ((issue.End + 22 < text.Length) ? "…" : "");
+                    SetContext(issue, text);
                     final.Add(issue);
                     lastEnd = issue.End;
                 }
@@ -133,6 +128,17 @@ public sealed class GrammarChecker
         /// word lists as "it's".
         /// </summary>
         public Tok(int s, int e, string t) { S = s; E = e; T = t; L = t.ToLowerInvariant().Replace('’', '\''); }
+    }
+
+    /// <summary>Sets the text shown on each side of an issue.</summary>
+    public static void SetContext(Issue issue, string text)
+    {
+        var beforeFull = Sl(text, Math.Max(0, issue.Start - 22), issue.Start);
+        var afterFull = Sl(text, issue.End, issue.End + 22);
+        // The context window is 22 characters on each side. An ellipsis marks text cut
+        // off beyond it. Newlines become spaces so the context stays on one line.
+        issue.CtxBefore = (issue.Start > 22 ? "…" : "") + beforeFull.Replace("\n", " ");
+        issue.CtxAfter = afterFull.Replace("\n", " ") + ((issue.End + 22 < text.Length) ? "…" : "");
     }
 
     /// <summary>Python text[a:b] with negative indices + clamping.</summary>

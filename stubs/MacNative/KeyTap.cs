@@ -27,7 +27,7 @@ public static class KeyTap
         // A click moves the caret; clicks on the floating overlays, which never take focus, do not.
         InputElement.PointerPressedEvent.AddClassHandler<Window>((w, _) =>
         {
-            if (!w.Focusable) return;
+            if (!w.ShowActivated) return;
             Workspace.Focus(w);
             Send(w, new KeyEvent("click", "", ""));
         }, RoutingStrategies.Tunnel);

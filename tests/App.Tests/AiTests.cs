@@ -42,6 +42,21 @@ public class AiTests(StandIn server)
         Assert.True(p.Ctrl.Engine.AiCard.IsVisible);   // "Working…" until the answer (which may already be in)
     }
 
+    [AvaloniaFact]
+    public void Esc_a_typed_key_or_a_click_closes_the_palette()
+    {
+        using var p = Local();
+        var palette = p.Ctrl.Engine.Palette;
+        foreach (var leave in new Action[] { () => p.Press(PhysicalKey.Escape), () => p.Type("x"), () => Click(p.Box) })
+        {
+            p.Select("Hi Jo, see you soon.", "see you soon");
+            p.Press(PhysicalKey.R, CtrlShift);
+            Assert.True(palette.IsVisible);
+            leave();
+            Assert.False(palette.IsVisible);
+        }
+    }
+
     static Task Finished(Playground p) => WaitFor(() => !Texts(p.Ctrl.Engine.AiCard).Contains("Working…"), what: "the AI card");
 
     [AvaloniaFact]

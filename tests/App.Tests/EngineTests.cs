@@ -255,6 +255,7 @@ public class EngineTests
 
         Playground.Click(Playground.Button(p.Engine.Card, "Accept"));
         Assert.Equal("They're going to recieve it. Bye", p.Text);
+        Assert.StartsWith("They're going to recieve", Playground.Shown(p.Engine.Card).Split('\n').First(t => t.Contains("recieve")));
         Playground.Click(Playground.Button(p.Engine.Card, "Accept"));
         Assert.Equal("They're going to receive it. Bye", p.Text);
         Assert.False(p.Engine.Card.IsVisible);
@@ -386,7 +387,9 @@ public class EngineTests
     {
         using var p = new Playground();
         p.Type("tha");
-        p.Window.ShowPage("typing");
+        Playground.Click(p.Window.GetLogicalDescendants().OfType<Button>().First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Typing")));
+        Assert.Equal("typing", p.Window.Current);
+        Assert.False(p.Ctrl.Popup.IsVisible);                        // the click in the sidebar hid it
         p.Type("t");
         Assert.Equal("Lumina's own windows", p.Ctrl.Ctxt.Cur.Reason);
         Assert.False(p.Ctrl.Popup.IsVisible);
@@ -394,13 +397,13 @@ public class EngineTests
     }
 
     [Fact]
-    public void Shift_moves_only_the_issues_after_the_fix()
+    public void Shift_moves_only_the_issues_after_the_fix_and_their_context_follows_the_text()
     {
-        var issues = new List<Issue> { new() { Start = 2, End = 5 }, new() { Start = 8, End = 13 }, new() { Start = 20, End = 27 } };
-        TypingEngine.Shift(issues, 8, 2);
-        Assert.Equal([(2, 5), (8, 13), (22, 29)], issues.Select(x => (x.Start, x.End)));
-        TypingEngine.Shift(issues, 0, -1);
-        Assert.Equal([(1, 4), (7, 12), (21, 28)], issues.Select(x => (x.Start, x.End)));
+        var issues = new List<Issue> { new() { Start = 0, End = 2 }, new() { Start = 3, End = 5 }, new() { Start = 23, End = 26 } };
+        TypingEngine.Shift(issues, 3, 2, "He goes to work and they was late.");        // "go" → "goes"
+        Assert.Equal([(0, 2), (3, 5), (25, 28)], issues.Select(x => (x.Start, x.End)));
+        Assert.Equal(("…goes to work and they ", " late."), (issues[2].CtxBefore, issues[2].CtxAfter));
+        Assert.Equal(" goes to work and they…", issues[0].CtxAfter);
     }
 
     [AvaloniaFact]

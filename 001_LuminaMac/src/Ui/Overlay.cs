@@ -35,27 +35,48 @@ public abstract class Overlay : Window
         // Nothing inside takes focus either: a click on a card's button would otherwise move the
         // keyboard focus off the text box being typed in, and the fix it applies would go nowhere.
         Styles.Add(new Style(x => x.Is<InputElement>()) { Setters = { new Setter(FocusableProperty, false) } });
+        SizeChanged += (_, _) => Place();
     }
 
     /// <summary>What the glass surface holds.</summary>
     public new Control? Content { get => glass.Child; set => glass.Child = value; }
 
-    /// <summary>Shows the overlay with its top-left corner at a screen point.</summary>
+    PixelPoint at;
+    int? docked;
+
+    /// <summary>Shows the overlay with its top-left corner at a screen point, moved in as far as it
+    /// takes to keep it whole on the screen.</summary>
     public void ShowAt(PixelPoint point)
     {
-        Position = point;
-        if (!IsVisible) Show();
-        Workspace.OrderFront(this);
+        (at, docked) = (point, null);
+        Present();
     }
 
     /// <summary>Shows the overlay centred at the bottom of the primary screen.</summary>
     public void ShowDocked(int fromBottom)
     {
-        Measure(Size.Infinity);
-        var area = Screens.Primary?.WorkingArea ?? new PixelRect(0, 0, 1280, 800);
-        var scale = Screens.Primary?.Scaling ?? 1;
-        ShowAt(new PixelPoint(area.X + (area.Width - (int)(DesiredSize.Width * scale)) / 2,
-            area.Bottom - fromBottom - (int)(DesiredSize.Height * scale)));
+        docked = fromBottom;
+        Present();
+    }
+
+    void Present()
+    {
+        Place();
+        if (!IsVisible) Show();
+        Workspace.OrderFront(this);
+    }
+
+    /// <summary>Places the overlay by its size as laid out; it runs again whenever new content
+    /// changes that size.</summary>
+    void Place()
+    {
+        // A display may flag no screen as primary (X11 without RandR outputs): its first stands in.
+        var screen = (docked == null ? Screens.ScreenFromPoint(at) : null) ?? Screens.Primary ?? Screens.All.FirstOrDefault();
+        var area = screen?.WorkingArea ?? new PixelRect(0, 0, 1280, 800);
+        var size = PixelSize.FromSize(Bounds.Size, screen?.Scaling ?? 1);
+        var p = docked is { } d ? new PixelPoint(area.X + (area.Width - size.Width) / 2, area.Bottom - d - size.Height) : at;
+        Position = new PixelPoint(Math.Clamp(p.X, area.X, Math.Max(area.X, area.Right - size.Width)),
+            Math.Clamp(p.Y, area.Y, Math.Max(area.Y, area.Bottom - size.Height)));
     }
 
     public void Dismiss() => Hide();
