@@ -413,7 +413,7 @@ internal static class GrammarData
     public static readonly HashSet<string> VowelAcronyms = new() {
         "FBI", "MBA", "SQL", "HTML", "HR", "MRI", "LLC", "NBA", "NFL", "SMS", "SUV",
         "MP3", "NDA", "FAQ", "LCD", "LED", "MSc", "MD", "RSVP", "SOS", "XML",
-        "ETA", "ATM", "IRS", "NGO"
+        "ETA", "ATM", "IRS", "NGO", "API", "SEO", "ROI", "EU"
     };
 
     /// <summary>
@@ -421,9 +421,9 @@ internal static class GrammarData
     /// use the original casing, not lowercased text.
     /// </summary>
     public static readonly HashSet<string> ConsAcronyms = new() {
-        "UFO", "UN", "USA", "UK", "UI", "UX", "URL", "USB", "UAE", "EU", "CEO",
+        "UFO", "UN", "USA", "UK", "UI", "UX", "URL", "USB", "UAE", "CEO",
         "CFO", "PDF", "CSS", "GPS", "TV", "PC", "DVD", "VIP", "PhD", "PR", "KPI",
-        "API", "CRM", "SEO", "ROI", "B2B", "VPN"
+        "CRM", "B2B", "VPN"
     };
 }
 

@@ -515,7 +515,7 @@ public sealed class Store : IDisposable
             : v.TryGetValue<long>(out var l) ? l
             : v.TryGetValue<int>(out var i) ? i
             : v.TryGetValue<bool>(out var b) ? (b ? 1 : 0)
-            : double.TryParse(v.ToJsonString(), System.Globalization.NumberStyles.Float,
+            : double.TryParse(v.ToString(), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var x) ? x : 0;
     }
 

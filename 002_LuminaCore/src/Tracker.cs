@@ -52,6 +52,9 @@ public sealed class Tracker
     public string Prev1 { get; private set; } = "";
     public string Prev2 { get; private set; } = "";
     private bool wordWasSentenceStart;
+    /// <summary>Set while Absorb replays text the field already holds: nothing is fixed,
+    /// capitalised or learned then.</summary>
+    private bool absorbing;
 
     public Tracker(Settings settings, Store store, Lexicon lexicon, System.Action<string, Dictionary<string, object?>>? notify = null)
     {
@@ -228,7 +231,7 @@ public sealed class Tracker
         if (word.Length < 2 || !Py.IsAlpha(word.Replace("'", "").Replace("’", ""))) return;
         var fw = Canon(word);
         var lower = fw.ToLowerInvariant();
-        if (s.Learn && learnable)
+        if (s.Learn && learnable && !absorbing)
         {
             store.BumpWord(fw, 1);
             store.Inc("words");
@@ -291,7 +294,7 @@ public sealed class Tracker
     /// <summary>Return the Fix to apply at a word boundary, or null. Order matters.</summary>
     private Fix? DecideFix(string word, string boundary)
     {
-        if (!FixBoundary.Contains(boundary) || word.Length == 0) return null;
+        if (absorbing || !FixBoundary.Contains(boundary) || word.Length == 0) return null;
         // ctx is whatever precedes the word in the same run, e.g. the quote in "teh.
         var ctx = Token.EndsWith(word) ? Token[..^word.Length] : "";
         // A word glued to anything other than an opening quote, bracket or emphasis mark (like
@@ -352,7 +355,7 @@ public sealed class Tracker
         {
             // Captured at the first letter, since SentenceStart changes once the word ends.
             wordWasSentenceStart = SentenceStart;
-            if (s.AutoCapitalize && SentenceStart && char.IsLetter(ch) && char.IsLower(ch))
+            if (s.AutoCapitalize && SentenceStart && !absorbing && char.IsLetter(ch) && char.IsLower(ch))
             {
                 ch = char.ToUpperInvariant(ch);
                 o.Swallow = true;
@@ -488,6 +491,7 @@ public sealed class Tracker
                 // Restores the typed word, leaving the boundary off, so the user is back inside
                 // the word.
                 Line = Line[..^span] + f.Original;
+                SentStart = Math.Min(SentStart, Line.Length);
                 Seq++;
                 Word = f.Original;
                 // Context goes back to what it was before the word was committed.
@@ -530,6 +534,9 @@ public sealed class Tracker
                 if (Token.Length > 0) Token = Token[..^1];
                 o.Changed = SetView(null);
             }
+            // A sentence end deleted again (the space after "Hello.") takes the sentence start back
+            // inside the line.
+            SentStart = Math.Min(SentStart, Line.Length);
             return o;
         }
     }
@@ -560,6 +567,7 @@ public sealed class Tracker
         {
             // With no word in progress, only trailing spaces are removed.
             Line = Word.Length > 0 ? Line[..^Word.Length] : Line.TrimEnd(' ');
+            SentStart = Math.Min(SentStart, Line.Length);
             Word = Token = "";
             lastFix = null; lastCommit = null; reopened = null;
             SetView(null);
@@ -664,7 +672,9 @@ public sealed class Tracker
             Reset();
             // Replays the text through normal handling to rebuild word, context and sentence
             // state, then hides any view it raised.
-            foreach (var ch in text) OnChar(ch);
+            absorbing = true;
+            try { foreach (var ch in text) OnChar(ch); }
+            finally { absorbing = false; }
             SetView(null);
         }
     }
@@ -703,6 +713,8 @@ public sealed class Tracker
             if (tail.Contains('\n') || tail.Contains('\r')) return null;
             var newTail = replacement + tail[original.Length..];
             Line = Line[..rel] + newTail;
+            // A fix in a finished sentence moves the start of the one being typed with the text.
+            if (rel < SentStart) SentStart = Math.Max(rel, SentStart + replacement.Length - original.Length);
             Seq++;
             Word = "";
             Token = "";

@@ -17,6 +17,10 @@ public class JobTests
         Assert.Equal("we saw teh", env.Text);
         Assert.Equal(1, env.Store.Stat("fixes"));
         Assert.Equal(1, env.Store.Stat("undos"));
+
+        env.T.Absorb("so teh end. it is");                        // text the field holds already is taken as it stands
+        Assert.Equal("so teh end. it is", env.T.Line);
+        Assert.Equal((1, 0), (env.Store.Stat("fixes"), env.Store.WordCount("end")));
     }
 
     [Fact]
@@ -49,6 +53,10 @@ public class JobTests
         var rule = env.Store.GetRule("omw")!;
         Assert.Equal(1, rule.Applied);
         Assert.Equal(1, rule.Kept);                               // typing on kept it
+
+        env.Store.SetRule("brb", "Be right back.", "user");
+        env.Type("brb ").Backspace().Type(" ");                   // undone, then taken again
+        Assert.Equal("On my way now Be right back. ", env.Text);
     }
 
     [Fact]
@@ -70,6 +78,14 @@ public class JobTests
         using var env = new Env();
         env.Type("hello there. how are you? fine");
         Assert.Equal("hello there. How are you? Fine", env.Text);
+        env.Type(". ").Backspace().Type(" ok. ");                // the space after a sentence taken back and typed again
+        Assert.Equal("hello there. How are you? Fine. Ok. ", env.Text);
+
+        using var edited = new Env();
+        edited.Type("I saw an car. ");
+        Assert.NotNull(edited.T.MakeSpanEdit(6, "an", "a"));     // a fix in the finished sentence
+        edited.Type("Ok");
+        Assert.Equal(("Ok", 13), edited.T.Sentence());
     }
 
     [Fact]
@@ -132,6 +148,8 @@ public class JobTests
         var their = Assert.Single(checker.Check("I think their going home."));
         Assert.Equal("they're", their.Replacement);
         Assert.Equal("I think they're going home.", GrammarChecker.Apply("I think their going home.", their));
+        Assert.Empty(checker.Check("We need an API key."));     // read letter by letter: a vowel sound
+        Assert.Equal("an", Assert.Single(checker.Check("We need a API key.")).Replacement);
         env.Store.IgnoreGrammar("spelling", "recieve");
         Assert.Empty(checker.Check("We recieve letters every day."));
     }
