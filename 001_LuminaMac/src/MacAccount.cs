@@ -107,6 +107,8 @@ public sealed class MacAccount
             LastFailureWasNetwork = true;
             return "NetworkError";
         }
+        // A reply that is not JSON (a proxy's error page, an empty body) is a refusal, not a crash.
+        catch (System.Text.Json.JsonException) { return "Couldn't sign in. Please try again."; }
     }
 
     /// Step 1: ask the server to mail a sign-in link. Returns the request to poll with, and
@@ -139,6 +141,7 @@ public sealed class MacAccount
             LastFailureWasNetwork = true;
             return (null, "NetworkError");
         }
+        catch (System.Text.Json.JsonException) { return (null, "Couldn't send the email. Please try again."); }
     }
 
     /// <summary>

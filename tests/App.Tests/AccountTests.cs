@@ -1,12 +1,15 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Lumina.Core;
 using Lumina.Mac;
 using Lumina.Mac.Native;
+using Lumina.Mac.Pages;
 using Lumina.Mac.Ui;
 using static Lumina.Tests.Playground;
 
@@ -63,6 +66,46 @@ public class AccountTests(StandIn server)
         Assert.Equal("approved", await account.PollEmailLinkAsync(req));
         Assert.True(account.SignedIn);
         Assert.Equal("free", account.Plan?.Plan);
+    }
+
+    [AvaloniaFact]
+    public async Task The_form_drops_a_poll_for_a_link_it_left_and_tells_a_failed_resend()
+    {
+        var form = new SignInForm(NewAccount());
+        int signedIn = 0;
+        form.SignedIn += () => signedIn++;
+        var w = new Window { Content = form };
+        w.Show();
+        async Task Send(string email)
+        {
+            form.GetLogicalDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "Email").Text = email;
+            form.GetLogicalDescendants().OfType<CheckBox>().First().IsChecked = true;
+            Click(w, "Email me a sign-in link");
+            await WaitFor(() => Texts(w).Contains("Check your inbox"), what: "the waiting page");
+        }
+        T Field<T>(string name) => (T)typeof(SignInForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+
+        await Send("dee@example.com");
+        Field<DispatcherTimer>("poll").Stop();                 // this test polls by hand, as a tick does
+        (await server.Http.GetAsync(await server.PrintedLinkAsync("dee@example.com"))).EnsureSuccessStatusCode();
+        var inFlight = (Task)typeof(SignInForm).GetMethod("Poll", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null)!;
+        Click(w, "Use a different email");                     // while the poll is in flight
+        await inFlight;
+        Assert.Equal(0, signedIn);
+        Assert.Contains("Email me a sign-in link", Texts(w));
+
+        await Send("eve@example.com");
+        typeof(SignInForm).GetField("sentAt", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, DateTime.UtcNow.AddMinutes(-2));
+        await WaitFor(() => Texts(w).Contains("Resend link"), what: "the cooldown to pass");
+        await server.StopAsync();
+        try
+        {
+            Click(w, "Resend link");
+            await WaitFor(() => Texts(w).Contains("Can't reach Lumina. Check your connection and try again."), what: "the failure");
+            Assert.Contains("Check your inbox", Texts(w));
+        }
+        finally { await server.StartAsync(); }
+        w.Close();
     }
 
     [AvaloniaFact]
@@ -153,6 +196,17 @@ public class AccountTests(StandIn server)
             Assert.Equal((null, "NetworkError"), await account.RequestEmailLinkAsync("Cy", "cy@example.com", false));
             Assert.True(account.LastFailureWasNetwork);
             Assert.Equal("NetworkError", await account.SignInWithPasswordAsync(StandIn.Email, StandIn.Password));
+
+            using var proxy = new HttpListener { Prefixes = { server.Api + "/" } };   // a proxy's error page in its place
+            proxy.Start();
+            _ = Task.Run(async () =>
+            {
+                while (proxy.IsListening)
+                    (await proxy.GetContextAsync()).Response.Close("<html>502 Bad Gateway</html>"u8.ToArray(), false);
+            });
+            Assert.Equal("Couldn't sign in. Please try again.", await account.SignInWithPasswordAsync(StandIn.Email, StandIn.Password));
+            Assert.Equal((null, "Couldn't send the email. Please try again."), await account.RequestEmailLinkAsync("Cy", "cy@example.com", false));
+            proxy.Stop();
         }
         finally { await server.StartAsync(); }
 

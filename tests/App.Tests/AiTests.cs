@@ -76,6 +76,11 @@ public class AiTests(StandIn server)
         Click(card, "Replace selection");
         Assert.False(card.IsVisible);
         Assert.Equal("Hi Jo. " + shorter, p.Box.Text);
+
+        Pick(p, string.Join(" ", Enumerable.Repeat(said, 30)), "Fix grammar & spelling");
+        await Finished(p);
+        var scroll = card.GetLogicalDescendants().OfType<ScrollViewer>().Single();
+        Assert.True(scroll.Extent.Height > scroll.Viewport.Height + 200, "a long result scrolls to its end");
     }
 
     [AvaloniaFact]

@@ -184,6 +184,7 @@ public class TypingSessionTests
             Assert.Contains("↩ next    Tab retry", Playground.Texts(p.Window));
             p.Press(key);
             Assert.NotSame(done, Session());
+            if (key == PhysicalKey.Tab) Assert.Equal(done.Words, Session().Words);   // "Tab retry": the same words
             Assert.DoesNotContain("↩ next    Tab retry", Playground.Texts(p.Window));
             p.Type(Session().Words[0][..1]);                  // no click needed: the new test takes the key
             Assert.True(Session().Started);

@@ -176,13 +176,18 @@ public sealed class MemoryPage : Page
         });
         // A cancelled open picker returns an empty list rather than null.
         if (files.Count == 0) return;
-        await using var stream = await files[0].OpenReadAsync();
-        using var reader = new StreamReader(stream);
-        // Parse throws on malformed JSON and nothing here catches it, so Import fails before the
-        // store is touched.
-        var node = JsonNode.Parse(await reader.ReadToEndAsync());
-        // A document that parses to the JSON literal null yields a null node and is skipped
-        // without changing the store.
-        if (node != null) { Ctrl.Store.ImportJson(node); Refresh(); }
+        try
+        {
+            await using var stream = await files[0].OpenReadAsync();
+            using var reader = new StreamReader(stream);
+            // Parse throws on malformed JSON, so such a file fails before the store is touched.
+            var node = JsonNode.Parse(await reader.ReadToEndAsync());
+            // A document that parses to the JSON literal null yields a null node and is skipped
+            // without changing the store.
+            if (node != null) { Ctrl.Store.ImportJson(node); Refresh(); }
+        }
+        // A file that can't be read, isn't JSON or isn't an object is told, not let crash the app.
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
+        { Ctrl.ShowToast("Couldn't import that file", ex.Message, "info", "#FFB340", 3500); }
     }
 }

@@ -41,6 +41,7 @@ public sealed class SignInForm : ContentControl
     private MacAccount.LinkRequest? pending;
     private DateTime sentAt;
     private Action? cooldownTick;
+    private TextBlock? waitError;
 
     public event Action? SignedIn;
 
@@ -65,11 +66,10 @@ public sealed class SignInForm : ContentControl
         grace.Click += (_, _) => { if (account.StartGrace()) Done(); };
         poll.Tick += async (_, _) => await Poll();
         cooldown.Tick += (_, _) => cooldownTick?.Invoke();
-        // Timers stop while the form is off screen; polling resumes on reattach only if a link
-        // request is still pending, and the cooldown display resumes only on the next resend or
-        // send.
+        // Timers stop while the form is off screen; polling and the cooldown display resume on
+        // reattach if a link request is still pending (the waiting page is showing).
         DetachedFromVisualTree += (_, _) => { poll.Stop(); cooldown.Stop(); };
-        AttachedToVisualTree += (_, _) => { if (pending != null) poll.Start(); };
+        AttachedToVisualTree += (_, _) => { if (pending != null) { poll.Start(); cooldown.Start(); } };
 
         ShowDetails();
     }
@@ -169,6 +169,8 @@ public sealed class SignInForm : ContentControl
 
     private async Task PasswordSignIn()
     {
+        // Enter in the password box reaches here too: one sign-in at a time.
+        if (!pwSend.IsEnabled) return;
         var mail = (pwEmail.Text ?? "").Trim();
         // Only a minimal check here; the account call reports any other problem as text, and null
         // means success.
@@ -277,6 +279,9 @@ public sealed class SignInForm : ContentControl
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
                                        HorizontalAlignment = HorizontalAlignment.Center };
         var resend = new Button { Classes = { "flat" } };
+        // A failed resend is told here, where it was pressed; the details screen is not on show.
+        page.Children.Add(waitError = new TextBlock { Foreground = Look.Brush(Look.Bad), FontSize = 12.5, TextWrapping = TextWrapping.Wrap,
+                                                      HorizontalAlignment = HorizontalAlignment.Center, IsVisible = false });
         var back = new Button { Content = "Use a different email", Classes = { "flat" } };
 
         // Resend is held back until the cooldown since the last send has passed.
@@ -310,8 +315,11 @@ public sealed class SignInForm : ContentControl
     {
         // A tick can still arrive after the request was cleared by switching screens or finishing,
         // so nothing is polled then.
-        if (pending == null) return;
-        var result = await account.PollEmailLinkAsync(pending);
+        if (pending is not { } request) return;
+        var result = await account.PollEmailLinkAsync(request);
+        // A poll still in flight when the request was dropped or replaced (back, resend, or an
+        // earlier overlapping poll that finished it) has nothing left to act on.
+        if (request != pending) return;
         // Any result other than "approved" or "expired" leaves polling running and the page
         // unchanged.
         if (result == "approved")
@@ -329,7 +337,11 @@ public sealed class SignInForm : ContentControl
         }
     }
 
-    private void ShowError(string message) { error.Text = Say(message); error.IsVisible = true; }
+    private void ShowError(string message)
+    {
+        var box = Content == details ? error : waitError!;
+        box.Text = Say(message); box.IsVisible = true;
+    }
     /// <summary>The account's "NetworkError" marker, said in words.</summary>
     private static string Say(string problem) =>
         problem == "NetworkError" ? "Can't reach Lumina. Check your connection and try again." : problem;

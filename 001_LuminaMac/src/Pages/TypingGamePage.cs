@@ -139,10 +139,8 @@ public sealed class TypingGamePage : Page
 
     private void OnKey(object? sender, KeyEventArgs e)
     {
-        // Tab restarts with the same words while a test is running or before its results show;
-        // once results are visible it retries the finished words too, since Finished and visible
-        // makes the flag false only then, which then draws fresh words.
-        if (e.Key == Key.Tab) { NewTest(sameWords: !session.Finished || !results.IsVisible); e.Handled = true; return; }
+        // Tab restarts with the same words, during a test and on its results alike ("Tab retry").
+        if (e.Key == Key.Tab) { NewTest(sameWords: true); e.Handled = true; return; }
         if (e.Key == Key.Escape) { NewTest(); e.Handled = true; return; }
         if (e.Key == Key.Back) { session.Backspace(e.KeyModifiers.HasFlag(KeyModifiers.Alt) || e.KeyModifiers.HasFlag(KeyModifiers.Meta)); Render(); e.Handled = true; return; }
         if (e.Key == Key.Enter && results.IsVisible) { NewTest(); e.Handled = true; }

@@ -25,7 +25,7 @@ public sealed class AiResultCard : Overlay
     {
         title = new TextBlock { FontSize = 17, FontWeight = FontWeight.SemiBold };
         status = new TextBlock { FontSize = 12, Foreground = Look.Brush(Look.TextFaint), Margin = new Thickness(0, 2, 0, 0) };
-        body = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 14, Margin = new Thickness(0, 12, 0, 0), MaxHeight = 320 };
+        body = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 14, Margin = new Thickness(0, 12, 0, 0) };
         replace = new Button { Content = "Replace selection", Classes = { "primary" }, Margin = new Thickness(0, 0, 8, 0) };
         copy = new Button { Content = "Copy" };
 

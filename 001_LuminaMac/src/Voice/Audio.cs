@@ -120,7 +120,8 @@ public sealed class MacVoiceRecorder : IDisposable
         // The hold time is taken before the stream is torn down, so a slow Stop on the device
         // doesn't stretch a short press past the 400 ms cutoff.
         var heldFor = DateTime.UtcNow - started;   // computed before Elapsed stops ticking on Recording=false
-        try { stream?.Stop(); stream?.Dispose(); } catch (PortAudioException) { }
+        try { stream?.Stop(); } catch (PortAudioException) { }
+        try { stream?.Dispose(); } catch (PortAudioException) { }
         stream = null;
         var raw = pcm?.ToArray();
         pcm = null;

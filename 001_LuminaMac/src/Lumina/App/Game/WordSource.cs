@@ -175,7 +175,7 @@ public sealed class TypingStats
         // Save as write-beside-and-swap: a stats file cut short mid-write would otherwise read back as broken JSON,
         // and the records would be reset to nothing.
         try { string tmp = path + ".tmp"; File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(this, Json)); File.Move(tmp, path, true); }
-        catch (IOException) { /* stats still count for this run; they will persist next time */ }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* stats still count for this run; they will persist next time */ }
     }
 
     /// <summary>Record a run; returns true if it is a new personal best for that mode.</summary>
