@@ -188,6 +188,6 @@ public sealed class MemoryPage : Page
         }
         // A file that can't be read, isn't JSON or isn't an object is told, not let crash the app.
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
-        { Ctrl.ShowToast("Couldn't import that file", ex.Message, "info", "#FFB340", 3500); }
+        { Ctrl.ShowToast("Couldn't import that file", "choose a memory backup exported from Lumina", "info", "#FFB340", 3500); }
     }
 }
