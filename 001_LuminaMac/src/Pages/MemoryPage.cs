@@ -186,8 +186,8 @@ public sealed class MemoryPage : Page
             // without changing the store.
             if (node != null) { Ctrl.Store.ImportJson(node); Refresh(); }
         }
-        // A file that can't be read, isn't JSON or isn't an object is told, not let crash the app.
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
+        // A file that can't be read, isn't JSON or isn't a memory backup is told, not let crash the app.
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or ArgumentException)
         { Ctrl.ShowToast("Couldn't import that file", "choose a memory backup exported from Lumina", "info", "#FFB340", 3500); }
     }
 }
