@@ -68,12 +68,12 @@ public sealed class GrammarChecker
         if (lex != null && lex.IsReady && toks.Count > 0)
         {
             var foreign = toks.Select(t => lex.IsForeign(t.L)).ToList();
-            int fn = foreign.Count(f => f);
+            int foreignCount = foreign.Count(f => f);
             // Whole-text drop example: 10 tokens with 4 foreign gives 0.4, so nothing is reported.
             // A single foreign token never triggers this, even when it is the only token, because
-            // fn must be at least 2.
-            if ((double)fn / toks.Count >= 0.4 && fn >= 2) return new List<Issue>();
-            if (fn > 0)
+            // foreignCount must be at least 2.
+            if ((double)foreignCount / toks.Count >= 0.4 && foreignCount >= 2) return new List<Issue>();
+            if (foreignCount > 0)
             {
                 var spans = new List<(int Start, int End)>();
                 for (int k = 0; k < foreign.Count; k++)
@@ -133,8 +133,8 @@ public sealed class GrammarChecker
     /// <summary>Sets the text shown on each side of an issue.</summary>
     public static void SetContext(Issue issue, string text)
     {
-        var beforeFull = Sl(text, Math.Max(0, issue.Start - 22), issue.Start);
-        var afterFull = Sl(text, issue.End, issue.End + 22);
+        var beforeFull = Slice(text, Math.Max(0, issue.Start - 22), issue.Start);
+        var afterFull = Slice(text, issue.End, issue.End + 22);
         // The context window is 22 characters on each side. An ellipsis marks text cut
         // off beyond it. Newlines become spaces so the context stays on one line.
         issue.CtxBefore = (issue.Start > 22 ? "…" : "") + beforeFull.Replace("\n", " ");
@@ -142,7 +142,7 @@ public sealed class GrammarChecker
     }
 
     /// <summary>Python text[a:b] with negative indices + clamping.</summary>
-    private static string Sl(string s, int start, int end)
+    private static string Slice(string s, int start, int end)
     {
         int n = s.Length;
         // Negative bounds count from the end. A caller asking for the character before index 0
@@ -168,8 +168,6 @@ public sealed class GrammarChecker
         return any;
     }
 
-    private static bool IsUpperPy(char ch) => char.IsUpper(ch);
-
     /// <summary>True if a/an should be 'an'; null if unknown.</summary>
     private static bool? VowelSound(string word)
     {
@@ -189,8 +187,8 @@ public sealed class GrammarChecker
         // while "unit" does not.
         if (StartsWithAny(lower, "unin", "unim", "unid")) return true;
         if (StartsWithAny(lower, "uni", "use", "usu", "uti", "eu", "one", "once", "ubi", "ura", "ute"))
-            return Sl(lower, 0, 3) == "une";
-        return "aeiou".Contains(Sl(lower, 0, 1));
+            return Slice(lower, 0, 3) == "une";
+        return "aeiou".Contains(Slice(lower, 0, 1));
     }
 
     private static bool StartsWithAny(string s, params string[] prefixes)
@@ -202,24 +200,23 @@ public sealed class GrammarChecker
         // Case follows the source word. "ITS" becomes "IT'S", "Its" becomes "It's", and anything
         // else keeps the replacement as written.
         if (src.Length > 1 && IsUpperPy(src)) return rep.ToUpperInvariant();
-        if (src.Length > 0 && IsUpperPy(src[0]))
+        if (src.Length > 0 && char.IsUpper(src[0]))
         {
-            char c = char.ToUpperInvariant(rep[0]);
-            return c + rep.Substring(1);
+            return char.ToUpperInvariant(rep[0]) + rep.Substring(1);
         }
         return rep;
     }
 
     private static void Add(List<Issue> output, string text, string rule, int start, int end, string replacement, string? msg = null, List<string>? alts = null)
     {
-        var (cat, title, pmsg, (tipRule, tipText)) = GrammarInfo.Info[rule];
-        output.Add(new Issue(start, end, rule, cat, title, string.IsNullOrEmpty(msg) ? pmsg : msg!,
-            replacement, Sl(text, start, end), alts != null && alts.Count > 0 ? alts : new List<string>(), (tipRule, tipText)));
+        var (cat, title, pmsg, example) = GrammarInfo.Info[rule];
+        output.Add(new Issue(start, end, rule, cat, title, string.IsNullOrEmpty(msg) ? pmsg : msg,
+            replacement, Slice(text, start, end), alts != null && alts.Count > 0 ? alts : new List<string>(), example));
     }
 
     private static bool GapIsSpace(string text, Tok a, Tok b)
     {
-        var gap = Sl(text, a.E, b.S);
+        var gap = Slice(text, a.E, b.S);
         // The gap may hold only spaces and tabs. Any punctuation or a newline between two words
         // stops them being treated as adjacent, so "that. That" is not a repeat.
         return gap.Trim(new[] { ' ', '\t' }).Length == 0 && !gap.Contains('\n');
@@ -303,7 +300,7 @@ public sealed class GrammarChecker
                 Add(output, text, "then-than", t.S, t.E, CaseLike(t.T, "then"), "Use \"then\" to talk about what happens next.");
             else if (w == "of" && (prv == "could" || prv == "would" || prv == "should" || prv == "must" || prv == "might" || prv == "may"))
                 Add(output, text, "modal-of", t.S, t.E, CaseLike(t.T, "have"), "After \"" + prv + "\" use \"have\", not \"of\".");
-            else if (w == "to" && GrammarData.TooNext.Contains(nxt) && !Sl(text, t.E + 1, t.E + 2 + nxt.Length).EndsWith('-'))
+            else if (w == "to" && GrammarData.TooNext.Contains(nxt) && !Slice(text, t.E + 1, t.E + 2 + nxt.Length).EndsWith('-'))
                 Add(output, text, "to-too", t.S, t.E, CaseLike(t.T, "too"), "Use \"too\" (excessively) before \"" + nxt + "\".");
             else if (w == "loose" && GrammarData.LosePrev.Contains(prv))
                 Add(output, text, "lose", t.S, t.E, CaseLike(t.T, "lose"), "\"Lose\" is the verb here (to misplace or fail to win).");
@@ -327,24 +324,24 @@ public sealed class GrammarChecker
             var a = toks[i]; var b = toks[i + 1];
             if (!GapIsSpace(text, a, b)) continue;
             string pw = a.L, w = b.L, prv = Prev(toks, i);
-            bool firstPerson = pw == "he" || pw == "she" || pw == "it";
-            bool secondThird = pw == "you" || pw == "we" || pw == "they";
+            bool heSheIt = pw == "he" || pw == "she" || pw == "it";
+            bool youWeThey = pw == "you" || pw == "we" || pw == "they";
 
             // The word before the pronoun can block the check, since after some words the pronoun
             // is not the subject of the verb that follows.
-            if (firstPerson && GrammarData.BaseTo3rd.TryGetValue(w, out var fix3) && !GrammarData.SubjBlockPrev.Contains(prv))
-                Add(output, text, "sva", b.S, b.E, CaseLike(b.T, fix3), $"With \"{a.T}\" use \"{fix3}\" (third-person singular).");
-            else if ((pw == "i" || secondThird) && GrammarData.ThirdToBase.TryGetValue(w, out var fix1) && w != "lies" && w != "ties" && w != "does")
-                Add(output, text, "sva", b.S, b.E, CaseLike(b.T, fix1), $"With \"{a.T}\" use \"{fix1}\".");
-            else if (firstPerson && w == "don't")
+            if (heSheIt && GrammarData.BaseTo3rd.TryGetValue(w, out var thirdForm) && !GrammarData.SubjBlockPrev.Contains(prv))
+                Add(output, text, "sva", b.S, b.E, CaseLike(b.T, thirdForm), $"With \"{a.T}\" use \"{thirdForm}\" (third-person singular).");
+            else if ((pw == "i" || youWeThey) && GrammarData.ThirdToBase.TryGetValue(w, out var baseForm) && w != "lies" && w != "ties" && w != "does")
+                Add(output, text, "sva", b.S, b.E, CaseLike(b.T, baseForm), $"With \"{a.T}\" use \"{baseForm}\".");
+            else if (heSheIt && w == "don't")
                 Add(output, text, "dont-doesnt", b.S, b.E, CaseLike(b.T, "doesn't"), $"With \"{a.T}\" use \"doesn't\".");
             else if (pw == "i" && (w == "is" || w == "are"))
                 Add(output, text, "be-agree", b.S, b.E, CaseLike(b.T, "am"), "With \"I\" use \"am\".");
-            else if (secondThird && w == "is")
+            else if (youWeThey && w == "is")
                 Add(output, text, "be-agree", b.S, b.E, CaseLike(b.T, "are"), $"With \"{a.T}\" use \"are\".");
-            else if (firstPerson && w == "are")
+            else if (heSheIt && w == "are")
                 Add(output, text, "be-agree", b.S, b.E, CaseLike(b.T, "is"), $"With \"{a.T}\" use \"is\".");
-            else if (secondThird && w == "was")
+            else if (youWeThey && w == "was")
                 Add(output, text, "be-agree", b.S, b.E, CaseLike(b.T, "were"), $"With \"{a.T}\" use \"were\".");
             else if (pw == "there" && w == "is" && i + 2 < toks.Count && GrammarData.ThereArePlural.Contains(toks[i + 2].L) && GapIsSpace(text, b, toks[i + 2]))
                 Add(output, text, "there-is", b.S, b.E, CaseLike(b.T, "are"), $"\"{toks[i + 2].T}\" is plural, so use \"there are\".");
@@ -404,7 +401,7 @@ public sealed class GrammarChecker
                 // Only a lowercase "i" is flagged, and the fix replaces that single character.
                 if (t.T[0] == 'i')
                 {
-                    string ch = Sl(text, t.E, t.E + 1), prev = Sl(text, t.S - 1, t.S);
+                    string ch = Slice(text, t.E, t.E + 1), prev = Slice(text, t.S - 1, t.S);
                     // An "i" followed by "." or preceded by ".", "@" or "/" is part of an
                     // abbreviation, address or path, as in "i.e." or "/i", and is left alone.
                     if (ch != "." && prev != "." && prev != "@" && prev != "/")
@@ -423,10 +420,10 @@ public sealed class GrammarChecker
             if (start == 0 && !startKnown) continue;      // caller marked mid-paragraph; skip
             // A known abbreviation or a single letter before the period does not end a sentence.
             // In "e.g. the" and "J. smith", the lowercase word is not flagged.
-            string since = text.Substring(0, start).TrimEnd(new[] { ' ', '\t', '"', '\'', ')', ']' });
-            if (since.Length > 0 && ".!?".Contains(since[since.Length - 1]))
+            string textBefore = text.Substring(0, start).TrimEnd(new[] { ' ', '\t', '"', '\'', ')', ']' });
+            if (textBefore.Length > 0 && ".!?".Contains(textBefore[textBefore.Length - 1]))
             {
-                var mm = WordBeforeEndRe.Matches(since);
+                var mm = WordBeforeEndRe.Matches(textBefore);
                 if (mm.Count > 0)
                 {
                     string lastWord = mm[mm.Count - 1].Value;
@@ -441,7 +438,7 @@ public sealed class GrammarChecker
             if (output.Any(i => i.Rule == "cap-i" && i.Start == start)) continue;
             // A single letter followed by "." is read as a list marker or an initial, as in "a.
             // first item".
-            if (w.Length == 1 && Sl(text, start + 1, start + 2) == ".") continue;
+            if (w.Length == 1 && Slice(text, start + 1, start + 2) == ".") continue;
             Add(output, text, "cap-sentence", start, start + 1, char.ToUpperInvariant(w[0]).ToString());
         }
     }
@@ -456,11 +453,11 @@ public sealed class GrammarChecker
         foreach (Match m in SpaceBeforeRe.Matches(text))
         {
             var g = m.Groups[1];
-            string after = Sl(text, g.Index + g.Length, g.Index + g.Length + 2);
+            string after = Slice(text, g.Index + g.Length, g.Index + g.Length + 2);
             // A space before a colon that starts an emoticon is kept, since it is part of the
             // face.
-            if (Sl(after, 0, 1) == ":" &&
-                (Sl(after, 1, 2) == ")" || Sl(after, 1, 2) == "(" || Sl(after, 1, 2) == "D" || Sl(after, 1, 2) == "P" || Sl(after, 1, 2) == "/"))
+            if (Slice(after, 0, 1) == ":" &&
+                (Slice(after, 1, 2) == ")" || Slice(after, 1, 2) == "(" || Slice(after, 1, 2) == "D" || Slice(after, 1, 2) == "P" || Slice(after, 1, 2) == "/"))
                 continue; // :) :( :D :P :/
             Add(output, text, "space-before", g.Index, g.Index + g.Length, "");
         }
@@ -496,19 +493,19 @@ public sealed class GrammarChecker
     private void WordyRule(string text, List<Tok> toks, List<Issue> output, bool _startKnown)
     {
         string lower = text.ToLowerInvariant();
-        foreach (var (long_, shortv) in GrammarData.Wordy)
+        foreach (var (longPhrase, shortPhrase) in GrammarData.Wordy)
         {
-            foreach (Match m in PhraseRe(long_).Matches(lower))
+            foreach (Match m in PhraseRe(longPhrase).Matches(lower))
             {
                 int s = m.Index, e = m.Index + m.Length;
-                if (shortv.Length > 0)
-                    Add(output, text, "wordy", s, e, CaseLike(text[s].ToString(), shortv),
-                        $"\"{shortv}\" is shorter than \"{text.Substring(s, e - s)}\" and means the same.");
+                if (shortPhrase.Length > 0)
+                    Add(output, text, "wordy", s, e, CaseLike(text[s].ToString(), shortPhrase),
+                        $"\"{shortPhrase}\" is shorter than \"{text.Substring(s, e - s)}\" and means the same.");
                 else
                 {
-                    int re = e;
-                    while (re < text.Length && text[re] == ' ') re++;
-                    Add(output, text, "wordy", s, re, "", $"\"{text.Substring(s, e - s)}\" can usually be removed.");
+                    int removeEnd = e;
+                    while (removeEnd < text.Length && text[removeEnd] == ' ') removeEnd++;
+                    Add(output, text, "wordy", s, removeEnd, "", $"\"{text.Substring(s, e - s)}\" can usually be removed.");
                 }
             }
         }
@@ -527,9 +524,9 @@ public sealed class GrammarChecker
             if (lex.InFrequencyList(w)) continue;            // high-frequency word: confirmed correct
             if (lex.IsKnown(w)) continue;                    // known English word, not a misspelling
             if (IsUpperPy(t.T)) continue;                    // acronym
-            string before = Sl(text, t.S - 1, t.S);
-            string after = Sl(text, t.E, t.E + 1);
-            string after2 = Sl(text, t.E + 1, t.E + 2);
+            string before = Slice(text, t.S - 1, t.S);
+            string after = Slice(text, t.E, t.E + 1);
+            string after2 = Slice(text, t.E + 1, t.E + 2);
             if (before == "#" || before == "." || before == "/" || before == ":" || before == "@" || before == "\\" || before == "_") continue;
             if (after == "@" || after == "/" || after == "_" || after == "\\") continue;
             // A period followed directly by a letter marks a file name or domain, as in
@@ -537,12 +534,12 @@ public sealed class GrammarChecker
             if (after == "." && after2.Length == 1 && char.IsLetter(after2[0])) continue; // domain/filename
             // Contractions and possessives are not spell-checked.
             if (w.Contains('\'')) continue;
-            if (IsUpperPy(t.T[0]))
+            if (char.IsUpper(t.T[0]))
             {
                 // A capitalized word that does not follow a sentence end is treated as a name and
                 // not checked. At the start of a sentence it is checked like any other word.
-                string sincePre = text.Substring(0, t.S).TrimEnd(new[] { ' ', '\t', '"', '\'', '(' });
-                if (sincePre.Length > 0 && !".!?\n".Contains(sincePre[sincePre.Length - 1])) continue;
+                string textBefore = text.Substring(0, t.S).TrimEnd(new[] { ' ', '\t', '"', '\'', '(' });
+                if (textBefore.Length > 0 && !".!?\n".Contains(textBefore[textBefore.Length - 1])) continue;
             }
             // The previous word is passed as context, and at most 4 suggestions are requested. The
             // first one becomes the replacement and the rest are offered as alternatives.

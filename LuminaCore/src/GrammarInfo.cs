@@ -181,7 +181,7 @@ internal static class GrammarData
     /// </summary>
     public static readonly Dictionary<string, string> ThirdToBase = BuildThirdToBase();
 
-    /// PastParticiple irregular participles mapping (went -> gone, ...).
+    /// Irregular past participles of simple-past forms (went -> gone, ...).
     public static readonly Dictionary<string, string> IrregPart = new()
     {
         ["went"] = "gone", ["came"] = "come", ["saw"] = "seen", ["did"] = "done",
@@ -237,7 +237,7 @@ internal static class GrammarData
         "going not coming doing being getting always never really very so still just probably gonna trying looking making taking having only already also");
 
     /// <summary>
-    /// Forms of "be" and will/would that can follow "they're".
+    /// Words after "their" that signal "there" rather than a possessive, e.g. "their is".
     /// </summary>
     public static readonly HashSet<string> TheirBe = Set("is are was were will would");
 
@@ -248,7 +248,7 @@ internal static class GrammarData
         "car house home name own family friends friend team work job money phone parents kids children books idea company country life way mom dad");
 
     /// <summary>
-    /// Words after "their" that signal "there" rather than a possessive, e.g. "their is".
+    /// Words before "there" that keep it from being read as "they're", e.g. "is there going".
     /// </summary>
     public static readonly HashSet<string> ThereBlock = Set(
         "is are was were will would could should might may can has have had be been isn't aren't wasn't weren't if whether does do did there's how why when where what");

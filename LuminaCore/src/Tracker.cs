@@ -313,9 +313,9 @@ public sealed class Tracker
             {
                 // Learned rules always follow the typed casing; user rules do only when the word
                 // is all-lowercase or starts with a capital, otherwise their own casing is kept.
-                var c2 = rule.Source == "learned" || Py.IsLower(word) || char.IsUpper(word[0])
+                var corrected = rule.Source == "learned" || Py.IsLower(word) || char.IsUpper(word[0])
                     ? Lexicon.MatchCase(word, rule.Corrected) : rule.Corrected;
-                if (c2 != word) return new Fix(word, c2, boundary, "rule");
+                if (corrected != word) return new Fix(word, corrected, boundary, "rule");
             }
         }
 
@@ -387,7 +387,6 @@ public sealed class Tracker
         // The fix is decided before any state changes, since DecideFix reads Token, Prev1 and
         // wordWasSentenceStart.
         var outWord = fix?.Corrected ?? word;
-        var canonWord = word;   // the word as actually typed
 
         // Confirm a pending fix if the user is continuing after it (not Enter/Tab).
         if (lastFix != null && (word.Length > 0 || ch == '\n')) ConfirmFix();
@@ -401,7 +400,7 @@ public sealed class Tracker
             // correction.
             if (reopenedOriginal != null && reopenedKey != outWord.ToLowerInvariant() && fix == null)
                 LearnManualFix(reopenedOriginal, outWord);
-            lastCommit = new Commit(outWord, boundary, Token, Prev1, Prev2, wordWasSentenceStart, canonWord);
+            lastCommit = new Commit(outWord, boundary, Token, Prev1, Prev2, wordWasSentenceStart, word);
             Learn(outWord);
             reopened = null;
         }
