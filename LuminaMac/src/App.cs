@@ -4,7 +4,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
-using Lumina.App.Game;
 using Lumina.Mac.Native;
 using Lumina.Mac.Ui;
 using Lumina.Mac.Engine;

@@ -111,7 +111,7 @@ public sealed class MacAccount
         catch (System.Text.Json.JsonException) { return "Couldn't sign in. Please try again."; }
     }
 
-    /// Step 1: ask the server to mail a sign-in link. Returns the request to poll with, and
+    /// Ask the server to mail a sign-in link. Returns the request to poll with, and
     /// an error message instead when the request itself fails.
     public async Task<(LinkRequest? Req, string? Error)> RequestEmailLinkAsync(
         string name, string email, bool marketingOptIn)

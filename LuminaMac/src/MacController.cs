@@ -66,13 +66,13 @@ public sealed class MacController
         Changed?.Invoke();
     }
 
-    /// <summary>A short glass message at the bottom of the screen; <paramref name="variant"/> is its icon.</summary>
-    public void ShowToast(string message, string sub = "", string variant = "", string accent = "#7C8CFF", int ms = 2200)
+    /// <summary>A short glass message at the bottom of the screen; <paramref name="icon"/> is its icon.</summary>
+    public void ShowToast(string message, string sub = "", string icon = "", string accent = "#7C8CFF", int ms = 2200)
     {
         Dispatcher.UIThread.Post(() =>
         {
             toast ??= new Toast();
-            toast.ShowMessage(message, sub, variant, accent, ms);
+            toast.ShowMessage(message, sub, icon, accent, ms);
             toast.ShowDocked(120);
         });
     }

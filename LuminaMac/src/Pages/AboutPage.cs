@@ -3,7 +3,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using System;
 using Lumina.Core;
-using P = Lumina.Mac.Ui.Page;
+using Page = Lumina.Mac.Ui.Page;
 
 namespace Lumina.Mac.Pages;
 
@@ -11,7 +11,7 @@ namespace Lumina.Mac.Pages;
 /// Read-only page: the shortcut labels come from current settings when the page is built, so later
 /// changes to a key are not reflected until it is rebuilt.
 /// </summary>
-public sealed class AboutPage : P
+public sealed class AboutPage : Page
 {
     public AboutPage(MacController ctrl) : base(ctrl, "About Lumina", "System-wide autocomplete, autocorrect and grammar help that you control.")
     {

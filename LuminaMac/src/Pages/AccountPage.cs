@@ -47,15 +47,15 @@ public sealed class AccountPage : Page
                     : plan.Pro ? "Pro" : "Free"
                 : "Checking…";
 
-            var out_ = new Button { Content = "Sign out" };
-            out_.Classes.Add("danger");
+            var signOut = new Button { Content = "Sign out" };
+            signOut.Classes.Add("danger");
             // Signing out is expected to raise Account.Changed, which redraws the page through the
             // handler set in the constructor.
-            out_.Click += (_, _) => account.SignOut();
+            signOut.Click += (_, _) => account.SignOut();
 
             host.Children.Add(Section("Account"));
             host.Children.Add(new Card()
-                .Add(Row(account.Email, "Signed in on this Mac", out_, "person", "#7C8CFF"))
+                .Add(Row(account.Email, "Signed in on this Mac", signOut, "person", "#7C8CFF"))
                 .Add(Row("Plan", "", new TextBlock
                 {
                     Text        = label,

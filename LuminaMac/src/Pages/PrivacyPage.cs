@@ -4,7 +4,7 @@ using Avalonia.Layout;
 using Lumina.Mac.Native;
 using Lumina.Mac.Ui;
 using System.Linq;
-using P = Lumina.Mac.Ui.Page;
+using Page = Lumina.Mac.Ui.Page;
 
 namespace Lumina.Mac.Pages;
 
@@ -12,7 +12,7 @@ namespace Lumina.Mac.Pages;
 /// Settings page for where the assistant may run: three toggles, then editable lists of excluded
 /// apps, blocked sites and window-title keywords.
 /// </summary>
-public sealed class PrivacyPage : P
+public sealed class PrivacyPage : Page
 {
     private readonly TextBlock status;
 
@@ -47,7 +47,7 @@ public sealed class PrivacyPage : P
         var input = new TextBox { PlaceholderText = placeholder, Width = 300 };
         var add = new Button { Content = "Add" };
 
-        void Refresh()
+        void RefreshRows()
         {
             list.Children.Clear();
             // Iterates over a snapshot, because a Remove click changes the same list the rows were
@@ -58,7 +58,7 @@ public sealed class PrivacyPage : P
                 remove.Classes.Add("danger");
                 // Each row captures its own item, so Remove deletes that exact string. It saves
                 // before rebuilding, so the list on disk and the rows stay in step.
-                remove.Click += (_, _) => { items.Remove(item); Save(); Refresh(); };
+                remove.Click += (_, _) => { items.Remove(item); Save(); RefreshRows(); };
                 list.Children.Add(Row(item, "", remove, "", "#7C8CFF"));
             }
         }
@@ -72,11 +72,11 @@ public sealed class PrivacyPage : P
             {
                 items.Add(value);
                 Save();
-                Refresh();
+                RefreshRows();
             }
             input.Text = "";
         };
-        Refresh();
+        RefreshRows();
         card.Add(list);
         card.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Avalonia.Thickness(14, 10) }
             .Tap(h => { h.Children.Add(input); h.Children.Add(add); }));

@@ -115,7 +115,7 @@ public sealed class ShortcutsPage : Ui.Page {
         // being contiguous within each range.
         if (k >= Key.A && k <= Key.Z) return ((char)('a' + (k - Key.A))).ToString();
         if (k >= Key.D0 && k <= Key.D9) return ((char)('0' + (k - Key.D0))).ToString();
-        if (k >= Key.F1 && k <= Key.F20) return "f" + (int)(k - Key.F1 + 1);
+        if (k >= Key.F1 && k <= Key.F20) return "f" + (k - Key.F1 + 1);
         return Names.GetValueOrDefault(k);
     }
 
@@ -219,7 +219,7 @@ public sealed class ShortcutsPage : Ui.Page {
             if (rec.Recording) { Stop(); return; }
             try { rec.Start(S.VoiceMicrophone); test.Content = "Stop"; timer.Start(); }
             catch (Exception x) when (x is InvalidOperationException or PortAudioSharp.PortAudioException or DllNotFoundException) {
-                Ctrl.ShowToast("Microphone unavailable", "allow it in System Settings → Privacy & Security", variant: "info", accent: "#FFB340");
+                Ctrl.ShowToast("Microphone unavailable", "allow it in System Settings → Privacy & Security", icon: "info", accent: "#FFB340");
             }
         };
         // Leaving the page while testing must not leave the microphone — or the orange dot — on.

@@ -172,8 +172,8 @@ public sealed class SignInForm : ContentControl
         // Enter in the password box reaches here too: one sign-in at a time.
         if (!pwSend.IsEnabled) return;
         var mail = (pwEmail.Text ?? "").Trim();
-        // Only a minimal check here; the account call reports any other problem as text, and null
-        // means success.
+        // Only a minimal check here; the account call reports any other problem as text, and the
+        // token means success.
         if (!mail.Contains('@') || (pwBox.Text ?? "").Length == 0)
         {
             pwError.Text = "Enter your email and password.";

@@ -244,7 +244,7 @@ public sealed class TypingGamePage : Page
         },
     };
 
-    /// <summary>WPM over the test: area under the raw line, gross line, red dots on misses.</summary>
+    /// <summary>WPM over the test: area under the net line, gross line, red dots on misses.</summary>
     private static Control Chart(GameResult r)
     {
         Canvas canvas = new() { Width = 760, Height = 200 };
@@ -267,18 +267,18 @@ public sealed class TypingGamePage : Page
             canvas.Children.Add(label);
         }
         Polyline gross = new() { Stroke = Look.Brush(Look.TextFaint), StrokeThickness = 1.5, StrokeDashArray = new AvaloniaList<double> { 4, 3 } };
-        Polyline raw = new() { Stroke = new SolidColorBrush(Look.Accent, 1), StrokeThickness = 2.5, StrokeJoin = PenLineJoin.Round };
-        AvaloniaList<Point> rawPts = new(), grossPts = new();
-        foreach ((double t, double wpm, double grossWpm, _) in s) { rawPts.Add(P(t, wpm)); grossPts.Add(P(t, grossWpm)); }
-        gross.Points = grossPts; raw.Points = rawPts;
+        Polyline net = new() { Stroke = new SolidColorBrush(Look.Accent, 1), StrokeThickness = 2.5, StrokeJoin = PenLineJoin.Round };
+        AvaloniaList<Point> netPts = new(), grossPts = new();
+        foreach ((double t, double wpm, double grossWpm, _) in s) { netPts.Add(P(t, wpm)); grossPts.Add(P(t, grossWpm)); }
+        gross.Points = grossPts; net.Points = netPts;
         // The area polygon drops to the baseline at the first and last sample times so the
-        // gradient fill closes under the raw line.
+        // gradient fill closes under the net line.
         AvaloniaList<Point> area = new() { P(s[0].T, 0) };
-        foreach (Point p in rawPts) area.Add(p);
+        foreach (Point p in netPts) area.Add(p);
         area.Add(P(s[^1].T, 0));
         canvas.Children.Add(new Polygon { Points = area, Fill = new LinearGradientBrush { StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative), GradientStops = { new GradientStop(Color.FromArgb(90, Look.Accent.R, Look.Accent.G, Look.Accent.B), 0), new GradientStop(Color.FromArgb(0, Look.Accent.R, Look.Accent.G, Look.Accent.B), 1) } } });
         canvas.Children.Add(gross);
-        canvas.Children.Add(raw);
+        canvas.Children.Add(net);
         // Red dots sit on the gross line at samples that had wrong keystrokes.
         foreach ((double t, _, double grossWpm, int wrong) in s.Where(p => p.Wrong > 0))
         {

@@ -29,10 +29,10 @@ public sealed class TypingPage : Page
                 () => S.PhraseMemory, v => S.PhraseMemory = v, "memory", "#64D2FF"))
             .Add(SegRow("Start suggesting after", "Letters typed before the first suggestion appears.",
                 new[] { ("1", "1"), ("2", "2"), ("3", "3") }, () => S.MinChars.ToString(),
-                v => S.MinChars = int.Parse(v!)))
+                v => S.MinChars = int.Parse(v)))
             .Add(SegRow("Choices shown", "How many alternatives the pill displays. Numbered choices can be picked directly.",
                 new[] { ("1", "1"), ("2", "2"), ("3", "3"), ("4", "4") }, () => S.MaxCandidates.ToString(),
-                v => S.MaxCandidates = int.Parse(v!)))
+                v => S.MaxCandidates = int.Parse(v)))
             .Add(Row("Accept with", "The key that inserts the highlighted suggestion.", editShortcuts, "check", "#30D158"))
             .Add(ToggleRow("Add a space after accepting", "Lets you chain Tab, Tab, Tab through a phrase.",
                 () => S.SpaceAfterAccept, v => S.SpaceAfterAccept = v)));
@@ -43,7 +43,7 @@ public sealed class TypingPage : Page
                 () => S.Autocorrect, v => S.Autocorrect = v, "check", "#FF9F0A"))
             .Add(SegRow("Confidence", "Careful only fixes obvious typos; Bold fixes more.",
                 new[] { ("conservative", "Careful"), ("balanced", "Balanced"), ("aggressive", "Bold") }, () => S.Aggressiveness,
-                v => S.Aggressiveness = v!))
+                v => S.Aggressiveness = v))
             .Add(ToggleRow("Delete undoes a correction", "Press Delete once right after a fix to get your spelling back — and Lumina remembers.",
                 () => S.BackspaceUndo, v => S.BackspaceUndo = v))
             .Add(ToggleRow("Capitalize sentences", "Start sentences and lines with a capital letter.",
@@ -75,9 +75,9 @@ public sealed class TypingPage : Page
                 () => S.LearnCorrections, v => S.LearnCorrections = v))
             .Add(SegRow("Treat a new word as known after", "Times you must type an unknown word before it stops being corrected.",
                 new[] { ("2", "2×"), ("3", "3×"), ("5", "5×") }, () => S.LearnThreshold.ToString(),
-                v => S.LearnThreshold = int.Parse(v!)))
+                v => S.LearnThreshold = int.Parse(v)))
             .Add(SegRow("Stop correcting a word after I undo it", "Undos needed before Lumina leaves the word alone.",
                 new[] { ("1", "Once"), ("2", "Twice"), ("3", "3×") }, () => S.RejectThreshold.ToString(),
-                v => S.RejectThreshold = int.Parse(v!))));
+                v => S.RejectThreshold = int.Parse(v))));
     }
 }

@@ -30,10 +30,10 @@ public sealed class AiPalette : Overlay
 
         // Each label carries a display name and an icon name; only the icon name goes through
         // MapIcon.
-        foreach (var (task, (name, windowsIcon)) in AiClient.Labels)
+        foreach (var (task, (name, icon)) in AiClient.Labels)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-            row.Children.Add(Look.Icon(MapIcon(windowsIcon), 15, Look.Brush(Look.Pro), 1.8));
+            row.Children.Add(Look.Icon(MapIcon(icon), 15, Look.Brush(Look.Pro), 1.8));
             row.Children.Add(new TextBlock { Text = name, FontSize = 13.5, VerticalAlignment = VerticalAlignment.Center });
 
             var b = new Button { Content = row, Classes = { "flat" }, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 8) };
@@ -45,8 +45,8 @@ public sealed class AiPalette : Overlay
         Content = panel;
     }
 
-    // AiClient labels are in Windows symbol names; map to our own glyphs.
-    static string MapIcon(string windowsIcon) => windowsIcon switch
+    // Icon names without a glyph of ours draw the sparkle.
+    static string MapIcon(string icon) => icon switch
     {
         "summary" => "summary",
         "check" => "check",

@@ -36,7 +36,7 @@ public sealed class Badge : Overlay
     sealed class Ring : Control
     {
         public int Count;
-        public Color Color = Color.Parse("#FF6B7A");
+        public Color Color = Look.Bad;
 
         public override void Render(DrawingContext dc)
         {
