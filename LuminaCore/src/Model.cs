@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-
 namespace Lumina.Core;
 
 /// <summary>Everything the overlay needs, as a plain immutable record —

@@ -29,9 +29,9 @@ public static class Paths
         if (OperatingSystem.IsMacOS())
             return Path.Combine(home, "Library", "Application Support");
         // APPDATA (AppData\Roaming on Windows) when set, otherwise the home folder.
-        var xdg = Environment.GetEnvironmentVariable("APPDATA");
+        var appData = Environment.GetEnvironmentVariable("APPDATA");
         // An empty APPDATA counts as unset, so the home folder is used instead of a relative path.
-        return string.IsNullOrEmpty(xdg) ? home : xdg;
+        return string.IsNullOrEmpty(appData) ? home : appData;
     }
 
     public static string SettingsPath() => Path.Combine(UserDir(), "settings.json");

@@ -132,7 +132,7 @@ public sealed class Settings
 
     /// <summary>settings' public read-write properties, reflected generically so adding a
     /// tunable is one property, no load/save edits.</summary>
-    private static readonly PropertyInfo[] Fields = typeof(Settings)
+    private static readonly PropertyInfo[] Properties = typeof(Settings)
         .GetProperties(BindingFlags.Public | BindingFlags.Instance)
         .Where(p => p.CanWrite && p.GetCustomAttribute<JsonIgnoreAttribute>() == null)
         .ToArray();
@@ -178,7 +178,7 @@ public sealed class Settings
             if (doc.RootElement.ValueKind != JsonValueKind.Object) return s;
             // Each property is read on its own, so one bad value keeps that field's default
             // without discarding the rest.
-            foreach (var f in Fields)
+            foreach (var f in Properties)
             {
                 if (doc.RootElement.TryGetProperty(JsonName(f), out var v)
                     && TryRead(v, f.PropertyType, out var val))
@@ -234,5 +234,5 @@ public sealed class Settings
     /// <summary>
     /// Uses the same property set and key names as the JSON file, so FilePath is left out.
     /// </summary>
-    public Dictionary<string, object?> ToDict() => Fields.ToDictionary(JsonName, p => p.GetValue(this));
+    public Dictionary<string, object?> ToDict() => Properties.ToDictionary(JsonName, p => p.GetValue(this));
 }

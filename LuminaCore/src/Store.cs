@@ -481,7 +481,7 @@ public sealed class Store : IDisposable
                         // without one throws and stops the rest of the import.
                         var r = new Rule((string)o["original"]!, (string?)o["corrected"] ?? "", (string?)o["source"] ?? "user", Num(o["created"]))
                             { Applied = (int)Num(o["applied"]), Kept = (int)Num(o["kept"]), Rejected = (int)Num(o["rejected"]),
-                              Enabled = o["enabled"] is not JsonValue v || (v.TryGetValue<bool>(out var by_val) ? by_val : Num(v) != 0) };
+                              Enabled = o["enabled"] is not JsonValue v || (v.TryGetValue<bool>(out var flag) ? flag : Num(v) != 0) };
                         Rules[r.Original] = r; SaveRule(r);
                     }
             // Block and IgnoreGrammar take Sync again; that is fine because the lock is re-entrant
