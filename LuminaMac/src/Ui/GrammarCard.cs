@@ -28,7 +28,7 @@ public sealed class GrammarCard : Overlay
     /// Index of the issue on show. Event handlers pass it back, so it must match the caller's list
     /// order.
     /// </summary>
-    int i;
+    int index;
     /// <summary>
     /// Replacement that Accept sends; reset to the issue's own replacement on every render, so an
     /// alternative only counts when clicked directly.
@@ -107,10 +107,10 @@ public sealed class GrammarCard : Overlay
         // footer
         var foot = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
         var accept = new Button { Content = "Accept", Classes = { "primary" }, Margin = new Thickness(0, 0, 8, 0) };
-        accept.Click += (_, _) => Accept?.Invoke(i, chosen);
-        var ignore = new Button { Content = "Ignore" }; ignore.Click += (_, _) => Ignore?.Invoke(i);
-        btnNever.Click += (_, _) => Never?.Invoke(i);
-        btnAdd.Click += (_, _) => AddWord?.Invoke(i);
+        accept.Click += (_, _) => Accept?.Invoke(index, chosen);
+        var ignore = new Button { Content = "Ignore" }; ignore.Click += (_, _) => Ignore?.Invoke(index);
+        btnNever.Click += (_, _) => Never?.Invoke(index);
+        btnAdd.Click += (_, _) => AddWord?.Invoke(index);
         // Added in this order, "Never flag this" lands at the far right with "Add to dictionary"
         // just inside it.
         DockPanel.SetDock(btnNever, Dock.Right);
@@ -134,7 +134,7 @@ public sealed class GrammarCard : Overlay
         issues = list;
         // Keeps the current position when the list is refreshed, clamped to the new last index; an
         // empty list gives 0, and Render then dismisses.
-        i = Math.Min(i, Math.Max(0, issues.Count - 1));
+        index = Math.Min(index, Math.Max(0, issues.Count - 1));
         Render();
     }
 
@@ -143,7 +143,7 @@ public sealed class GrammarCard : Overlay
         if (issues.Count == 0) return;
         // Wraps both ways: with 5 issues, 0 - 1 gives (-1 % 5 + 5) % 5 = 4, where C#'s % alone
         // would give -1.
-        i = ((i + d) % issues.Count + issues.Count) % issues.Count;
+        index = ((index + d) % issues.Count + issues.Count) % issues.Count;
         Render();
     }
 
@@ -159,13 +159,13 @@ public sealed class GrammarCard : Overlay
     {
         // An empty list closes the card rather than indexing issues[0].
         if (issues.Count == 0) { Dismiss(); return; }
-        var x = issues[i];
+        var x = issues[index];
 
         // Unknown categories fall back to a generic label and colour instead of failing.
         var (catName, catHex) = GrammarInfo.Categories.TryGetValue(x.Category, out var c) ? c : ("Suggestion", "#7C8CFF");
         dot.Fill = Look.Brush(catHex);
         cat.Text = catName.ToUpperInvariant();
-        pos.Text = $"{i + 1} of {issues.Count}";
+        pos.Text = $"{index + 1} of {issues.Count}";
         // Paging buttons are hidden when there is only one issue, since wrapping would land on the
         // same one.
         prevB.IsVisible = nextB.IsVisible = issues.Count > 1;
@@ -199,7 +199,7 @@ public sealed class GrammarCard : Overlay
         foreach (var a in x.Alternatives.Take(3))
         {
             var b = new Button { Content = a, Padding = new Thickness(10, 3), Margin = new Thickness(0, 0, 6, 6) };
-            b.Click += (_, _) => Accept?.Invoke(i, a);
+            b.Click += (_, _) => Accept?.Invoke(index, a);
             alts.Children.Add(b);
         }
 

@@ -132,9 +132,9 @@ public sealed class SuggestionPopup : Overlay
         {
             View = view;
             var s = Scale;
-            double kb = 14 * s, isr = 18 * s;
+            double edge = 14 * s, itemSpacing = 18 * s;
             // Prediction modes get a wider left gap than the other modes.
-            var x = kb + (view.Mode is "next" or "phrase" or "line" ? 20 * s : 4 * s);
+            var x = edge + (view.Mode is "next" or "phrase" or "line" ? 20 * s : 4 * s);
             rects.Clear();
             // The badge width is measured on "9", the widest label drawn, because only the first
             // nine items get numbers.
@@ -144,9 +144,9 @@ public sealed class SuggestionPopup : Overlay
                 var (o, r) = FixTexts();
                 var w = Alt(o, Colors.White).WidthIncludingTrailingWhitespace + Alt(" → ", Colors.White).WidthIncludingTrailingWhitespace + Main(r, Colors.White).WidthIncludingTrailingWhitespace + 12 * s;
                 rects.Add(new Rect(x - 6 * s, 5 * s, w, 30 * s));
-                // Each rectangle is widened by 6·s on both sides; advancing by w + isr − 12·s
-                // leaves a gap of isr − 12·s between neighbours, which is 6 at scale 1.
-                x += w + isr - 12 * s;
+                // Each rectangle is widened by 6·s on both sides; advancing by w + itemSpacing − 12·s
+                // leaves a gap of itemSpacing − 12·s between neighbours, which is 6 at scale 1.
+                x += w + itemSpacing - 12 * s;
             }
             else
                 for (var i = 0; i < view.Items.Count; i++)
@@ -156,11 +156,11 @@ public sealed class SuggestionPopup : Overlay
                     // selection needs a new SetView call or widths drift.
                     var w = (i == view.Sel ? Main(t, Colors.White) : Alt(t, Colors.White)).WidthIncludingTrailingWhitespace + 12 * s + numW;
                     rects.Add(new Rect(x - 6 * s, 5 * s, w, 30 * s));
-                    x += w + isr - 12 * s;
+                    x += w + itemSpacing - 12 * s;
                 }
             var kw = KeyF(KeyLabel, Colors.White).WidthIncludingTrailingWhitespace + 16 * s;
             keyRect = new Rect(x + 2 * s, 9 * s, kw, 22 * s);
-            Width = keyRect.Right + kb;
+            Width = keyRect.Right + edge;
             Height = 40 * s;
             InvalidateVisual();
         }
@@ -186,8 +186,8 @@ public sealed class SuggestionPopup : Overlay
             var h = Bounds.Height > 0 ? Bounds.Height : 40 * s;
             // A transparent fill makes the whole pill take pointer input, gaps included.
             dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, Bounds.Width, h)); // click target
-            var block = Color.FromArgb(160, 235, 235, 245);
-            var altc = Color.FromArgb(120, 235, 235, 245);
+            var itemColor = Color.FromArgb(160, 235, 235, 245);
+            var altColor = Color.FromArgb(120, 235, 235, 245);
 
             if (v.Mode == "fix")
             {
@@ -198,7 +198,7 @@ public sealed class SuggestionPopup : Overlay
                 if (hover == 0)
                     dc.DrawRectangle(new SolidColorBrush(Colors.White, 0.08), null, a, 8 * s, 8 * s);
                 var tx = a.Left + 6 * s;
-                foreach (var ft in new[] { Alt(o, altc, true), Alt(" → ", altc), Main(r, Color.FromArgb(245, 255, 255, 255)) })
+                foreach (var ft in new[] { Alt(o, altColor, true), Alt(" → ", altColor), Main(r, Color.FromArgb(245, 255, 255, 255)) })
                 {
                     DrawLeft(dc, ft, new Rect(tx, a.Top, ft.WidthIncludingTrailingWhitespace + 2, a.Height));
                     tx += ft.WidthIncludingTrailingWhitespace;
@@ -233,7 +233,7 @@ public sealed class SuggestionPopup : Overlay
                         var p = v.Mode == "prefix" && t.StartsWith(v.Prefix, StringComparison.OrdinalIgnoreCase) ? v.Prefix.Length : 0;
                         if (p > 0)
                         {
-                            var pft = Main(t.Substring(0, p), altc);
+                            var pft = Main(t.Substring(0, p), altColor);
                             DrawLeft(dc, pft, tr);
                             tr = new Rect(tr.X + pft.WidthIncludingTrailingWhitespace, tr.Y, tr.Width, tr.Height);
                             t = t.Substring(p);
@@ -241,7 +241,7 @@ public sealed class SuggestionPopup : Overlay
                         DrawLeft(dc, Main(t, Color.FromArgb(245, 255, 255, 255)), tr);
                     }
                     else
-                        DrawLeft(dc, Alt(t, block), tr);
+                        DrawLeft(dc, Alt(t, itemColor), tr);
                 }
             }
 
